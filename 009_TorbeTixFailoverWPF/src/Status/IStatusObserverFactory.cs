@@ -1,0 +1,10 @@
+namespace TorbeTix.Failover.WPF.Status
+{
+    /// <summary>
+    /// Creates an observer bound to one host and port.
+    /// </summary>
+    public interface IStatusObserverFactory
+    {
+        IStatusObserver CreateObserver(string host, int port);
+    }
+}
