@@ -68,7 +68,7 @@ namespace Failover_623221_2024
 
                 // Polls the uninstall entry every 1.1 seconds; setting i to 24 ends the loop once
                 // Detect no longer reports the target version.
-                for (int i = 0; _Status || i < 24; i++)
+                for (int i = 0; _Status && i < 24; i++)
                 {
                     Detect();
                     Thread.Sleep(1100);
