@@ -91,9 +91,17 @@ namespace TorbeTix.EdgeGateway.Common.Communication
             _registerRequestHandlersDelegate.TryUpdate(_ => registerRequestHandlers);
             _registerMessageHandlersDelegate.TryUpdate(_ => registerMessageHandlers);
 
-            // If the proxy fails to start, the started flag stays true, so a later StartAsync
-            // returns without doing anything.
-            await StarServerProxy();
+            // If the proxy fails to start, the started flag is cleared, so a later StartAsync
+            // can try again.
+            try
+            {
+                await StarServerProxy();
+            }
+            catch
+            {
+                _isStarted.TryUpdate(_ => false);
+                throw;
+            }
         }
 
         public async Task StopAsync()
@@ -144,7 +152,7 @@ namespace TorbeTix.EdgeGateway.Common.Communication
                         ConnectionIdleTimeout = TimeSpan.FromMinutes(20)
                     }
                 },
-                builder => _registerRequestHandlersDelegate.Value(builder),
+                builder => _registerRequestHandlersDelegate.Value?.Invoke(builder) ?? default,
                 builder => _registerMessageHandlersDelegate.Value?.Invoke(builder) ?? default).ConfigureAwait(false);
         }
 

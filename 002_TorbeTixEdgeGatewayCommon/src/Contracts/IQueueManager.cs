@@ -25,8 +25,7 @@ namespace TorbeTix.EdgeGateway.Common.Contracts
         bool IsStarted { get; }
 
         /// <summary>
-        /// Both handler delegates are optional in this contract, but the implementation invokes the
-        /// request handler delegate without a null check.
+        /// Both handler delegates are optional.
         /// </summary>
         ValueTask StartAsync(Gateway configuration, QueueInfo queueInfo, Func<IMessageRequestHandlerBuilder, ValueTask> registerRequestHandlers = null, Func<IMessageHandlerBuilder, ValueTask> registerMessageHandlers = null);
         Task StopAsync();
