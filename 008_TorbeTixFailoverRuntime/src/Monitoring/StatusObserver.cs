@@ -8,7 +8,6 @@ using TorbeTix.Failover.Runtime.Services;
 using TELTATRA.BusinessCore.Interfaces;
 using TELTATRA.Dispatcher.Contracts;
 using TELTATRA.Status.Contracts;
-using ExtensionsLogger = TELTATRA.Extensions.Logging;
 
 namespace TorbeTix.Failover.Runtime.Monitoring
 {
@@ -89,13 +88,11 @@ namespace TorbeTix.Failover.Runtime.Monitoring
 
                     using var cts = new CancellationTokenSource();
                     var lastStatusTime = DateTime.Now;
-                    // The timeout monitor only cancels cts; the stream is not given this token.
-                    // The silence check therefore happens only when the next item arrives. A feed
-                    // that stays silent forever keeps the state unchanged until the stream ends or
-                    // throws.
+                    // The timeout monitor cancels cts, which ends the stream; the exception marks
+                    // the system unreachable.
                     var timeoutTask = StartTimeoutMonitor(cts, () => lastStatusTime, host, "Health");
 
-                    await foreach (var result in statusService.GetLiveStatus())
+                    await foreach (var result in statusService.GetLiveStatus(cts.Token))
                     {
                         // Dispose is seen only between items or between reconnect attempts, so a
                         // blocked stream keeps the loop alive after Dispose.
@@ -166,7 +163,7 @@ namespace TorbeTix.Failover.Runtime.Monitoring
                     var lastStatusTime = DateTime.Now;
                     var timeoutTask = StartTimeoutMonitor(cts, () => lastStatusTime, host, "Activity");
 
-                    await foreach (var result2 in result.dispatcherService.GetLiveStatus())
+                    await foreach (var result2 in result.dispatcherService.GetLiveStatus(cts.Token))
                     {
                         if (_disposed)
                             return;
@@ -271,10 +268,10 @@ namespace TorbeTix.Failover.Runtime.Monitoring
         {
             switch (overallStatus)
             {
-                case OverallStatus.Unknown:
+                case OverallStatus.None:
                     return HealthStatus.Unreachable;
 
-                case OverallStatus.Ok:
+                case OverallStatus.Healthy:
                     return HealthStatus.Healthy;
 
                 case OverallStatus.Warning:

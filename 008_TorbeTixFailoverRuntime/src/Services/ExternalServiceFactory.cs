@@ -1,5 +1,4 @@
 using ProtoBuf.Grpc.Client;
-using TorbeTix.Failover.WPF.Common;
 using System.Linq;
 using TELTATRA.BusinessCore.Discovery;
 using TELTATRA.BusinessCore.Interfaces;
@@ -10,7 +9,7 @@ using TELTATRA.Dispatcher.Contracts.FailoverStandbyActivate;
 using TELTATRA.Extensions;
 using TELTATRA.Status.Contracts;
 
-namespace TorbeTix.Failover.WPF.Helpers;
+namespace TorbeTix.Failover.Runtime.Services;
 
 /// <summary>
 /// Builds gRPC clients for the dispatcher and status modules, finding each module through the
@@ -117,7 +116,7 @@ public class ExternalServiceFactory : IExternalServiceFactory
         var modules = await GetNavigationModules(navigationMachineName, port);
         if (modules.Succeeded == false)
         {
-            return new GenericResult<ModuleInformation>(false, $"Unable to get Dispatcher module information from '{navigationMachineName}:{port}', {modules.Error}");
+            return new GenericResult<ModuleInformation>(false, $"Unable to get Status module information from '{navigationMachineName}:{port}', {modules.Error}");
         }
 
         // Exact, case-sensitive type match. The first status module listed wins.

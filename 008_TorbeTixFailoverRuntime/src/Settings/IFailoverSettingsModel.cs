@@ -1,6 +1,6 @@
 using System;
 
-namespace TorbeTix.Failover.WPF.Settings
+namespace TorbeTix.Failover.Runtime.Settings
 {
     /// <summary>
     /// Current failover settings that raise OnUpdate when they change.

@@ -1,4 +1,4 @@
-namespace TorbeTix.Failover.WPF.Settings
+namespace TorbeTix.Failover.Runtime.Settings
 {
     public static class FailoverSettingsExtensions
     {

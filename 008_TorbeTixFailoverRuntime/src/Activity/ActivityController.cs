@@ -1,11 +1,11 @@
 using Microsoft.Extensions.Configuration;
-using TorbeTix.Failover.WPF.Helpers;
-using TorbeTix.Failover.WPF.Settings;
+using TorbeTix.Failover.Runtime.Services;
+using TorbeTix.Failover.Runtime.Settings;
 using TELTATRA.BusinessCore.Interfaces;
 using TELTATRA.BusinessCore.MessageData;
 using System.Threading.Tasks;
 
-namespace TorbeTix.Failover.WPF.Activity
+namespace TorbeTix.Failover.Runtime.Activity
 {
     /// <summary>
     /// Activity state of a server as reported by its status observer.

@@ -1,0 +1,117 @@
+using TorbeTix.Failover.Common.DTOs;
+using TorbeTix.Failover.Common.Enums;
+using TorbeTix.Failover.Runtime.Activity;
+using ActivityStatus = TorbeTix.Failover.Common.Enums.ActivityStatus;
+using TorbeTix.Failover.Runtime.Monitoring;
+using TorbeTix.Failover.Runtime.Services;
+using TorbeTix.Failover.Runtime.Settings;
+using TELTATRA.BusinessCore.Security;
+using TELTATRA.Extensions;
+using TELTATRA.Status.Contracts;
+
+namespace Failover.Tests;
+
+/// <summary>
+/// The rules the jobs rest on, through the runtime's own classes.
+/// </summary>
+public class RuleTests
+{
+    private static ExternalServiceFactory ServiceFactory()
+    {
+        var settings = Harness.Settings();
+        return new ExternalServiceFactory(Harness.Logger(), settings, new CertificateManager(settings), new AsyncLockFactory(), null);
+    }
+
+    private static async Task<T> WaitFor<T>(Func<T> read, Func<T, bool> match)
+    {
+        for (var i = 0; i < 150 && !match(read()); i++)
+            await Task.Delay(100);
+        return read();
+    }
+
+    [Theory]
+    [InlineData(OverallStatus.Warning, true, HealthStatus.Healthy)]
+    [InlineData(OverallStatus.Error, false, HealthStatus.Healthy)]
+    [InlineData(OverallStatus.Error, true, HealthStatus.Unhealthy)]
+    public async Task Health_FollowsOverallStatusAndTheDispatcherFailureCondition(OverallStatus status, bool failureConditionMet, HealthStatus expected)
+    {
+        var port = Harness.FreePort();
+        await using var _ = new Stoppable(await Harness.StartWin911(port, status, failureConditionMet));
+        using var observer = new StatusObserver(ServiceFactory(), Harness.Logger(), "localhost", port);
+
+        var health = await WaitFor(() => observer.CurrentStatus.HealthStatus, h => h != HealthStatus.Unreachable);
+        Assert.Equal(expected, health);
+    }
+
+    [Fact]
+    public async Task ActivityController_SwitchesTheDispatcher()
+    {
+        int primaryPort = Harness.FreePort(), secondaryPort = Harness.FreePort();
+        await using var _ = new Stoppable(await Harness.StartWin911(secondaryPort, OverallStatus.Healthy));
+        var settings = new FailoverSettingsModel(Harness.TempFile());
+        settings.Save(new FailoverSettings { PrimarySystemHost = "localhost", PrimarySystemPort = primaryPort, SecondarySystemHost = "localhost", SecondarySystemPort = secondaryPort });
+        var factory = ServiceFactory();
+        var controller = new ActivityControllerFactory(Harness.Logger(), settings, factory).CreateController(false);
+        using var observer = new StatusObserver(factory, Harness.Logger(), "localhost", secondaryPort);
+        Assert.Equal(ActivityStatus.Standby, await WaitFor(() => observer.CurrentStatus.ActivityStatus, a => a == ActivityStatus.Standby));
+
+        Assert.True((await controller.Activate()).Succeeded);
+        Assert.Equal(ActivityStatus.Active, await WaitFor(() => observer.CurrentStatus.ActivityStatus, a => a == ActivityStatus.Active));
+        Assert.True((await controller.Deactivate()).Succeeded);
+        Assert.Equal(ActivityStatus.Standby, await WaitFor(() => observer.CurrentStatus.ActivityStatus, a => a == ActivityStatus.Standby));
+
+        var unreachable = new ActivityControllerFactory(Harness.Logger(), settings, factory).CreateController(true);
+        Assert.False((await unreachable.Activate()).Succeeded);
+    }
+
+    [Theory]
+    [InlineData("Dispatcher")]
+    [InlineData("Status")]
+    public async Task ModuleLookup_NamesTheModuleItFailedToFind(string module)
+    {
+        var port = Harness.FreePort();
+        var factory = ServiceFactory();
+
+        var result = module == "Status" ? await factory.GetStatusModuleInformation("localhost", port) : await factory.GetDispatcherModuleInformation("localhost", port);
+
+        Assert.False(result.Succeeded);
+        Assert.StartsWith($"Unable to get {module} module information from 'localhost:{port}'", result.Error);
+    }
+
+    [Fact]
+    public void Settings_SurviveARoundTripThroughTheFile()
+    {
+        var path = Harness.TempFile();
+        var model = new FailoverSettingsModel(path);
+        Assert.True(model.IsEmpty);
+        IFailoverSettings updated = null;
+        model.OnUpdate += settings => updated = settings;
+
+        var saved = new FailoverSettings
+        {
+            PrimarySystemHost = "alpha", PrimarySystemPort = 1001, SecondarySystemHost = "beta", SecondarySystemPort = 1002,
+            IsAutomaticFailoverEnabled = true, ActivateSecondaryMinutesThreshold = 4, DeactivateSecondaryMinutesThreshold = 9,
+            IsSendMessageToCannedRoleEnabled = true, ActivationMessage = "up", DeactivationMessage = "down"
+        };
+        model.Save(saved);
+
+        Assert.Same(model, updated);
+        Assert.False(model.IsEmpty);
+        var reread = new FailoverSettings();
+        reread.CopyFieldsFrom(new FailoverSettingsModel(path));
+        Assert.Equivalent(saved, reread);
+    }
+
+    [Fact]
+    public async Task Configuration_SaveThatCannotBeWrittenIsAFailedResult()
+    {
+        var model = new FailoverSettingsModel(Path.Combine(Harness.TempFile(), "missing", "settings.json"));
+        var service = new FailoverConfigurationService(model, Harness.Logger());
+
+        var result = await service.SaveConfigurationAsync(new FailoverConfigurationDto { PrimarySystemHost = "alpha", PrimarySystemPort = 1 });
+
+        Assert.False(result.Succeeded);
+        Assert.StartsWith("Unable to save the failover configuration", result.Error);
+        Assert.True(model.IsEmpty);
+    }
+}
