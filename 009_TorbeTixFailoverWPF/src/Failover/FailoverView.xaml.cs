@@ -14,7 +14,6 @@ using TorbeTix.Failover.WPF.Dto;
 using TorbeTix.Failover.WPF.Resources;
 using TorbeTix.Failover.WPF.Services;
 using Telerik.Windows.Controls;
-using TELTATRA.BusinessCore.Constants;
 using TELTATRA.BusinessCore.MessageData;
 using TELTATRA.PresentationCore.Enumerations;
 using TELTATRA.PresentationCore.Helpers;
@@ -432,5 +431,16 @@ public class FailoverViewModel : BaseViewModel
     public override void ValidateModel()
     {
         return;
+    }
+}
+
+/// <summary>
+/// Shows one system's <see cref="FailoverViewModel"/>, which is its DataContext.
+/// </summary>
+public partial class FailoverView : UserControl
+{
+    public FailoverView()
+    {
+        InitializeComponent();
     }
 }

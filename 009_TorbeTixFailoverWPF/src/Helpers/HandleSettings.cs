@@ -41,13 +41,12 @@ public class HandleSettings
     }
 
     /// <summary>
-    /// The value argument is not used. "false" is always written, both to the in-memory
-    /// configuration and to the file.
+    /// Writes the value both to the in-memory configuration and to the file.
     /// </summary>
     public void SetConfigurationSettings(string value)
     {
         string[] fileName = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.exe.json", SearchOption.TopDirectoryOnly);
-        configuration.GetSection("Failover")["StatusEnabled"] = "false";
+        configuration.GetSection("Failover")["StatusEnabled"] = value;
         // Comments and trailing commas are tolerated on read, but any comments are lost when the
         // file is written back. A non-object root is replaced with an empty object.
         var json = JsonNode.Parse(File.ReadAllText(fileName[0]), null, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true }) as JsonObject ?? new JsonObject();
@@ -56,7 +55,7 @@ public class HandleSettings
             failoverSection = new JsonObject();
             json["Failover"] = failoverSection;
         }
-        failoverSection["StatusEnabled"] = "false";
+        failoverSection["StatusEnabled"] = value;
         File.WriteAllText(fileName[0], json.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
     }
 }

@@ -1,6 +1,8 @@
 using Grpc.Net.Client;
+using ProtoBuf.Grpc.Client;
 using TorbeTix.Failover.Common.ServiceContracts;
 using System.Net.Http;
+using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using TELTATRA.BusinessCore.Interfaces;
 using TELTATRA.BusinessCore.MessageData;
@@ -18,6 +20,37 @@ namespace TorbeTix.Failover.WPF.Services
         public IFailoverControlService ControlService { get; }
 
         public IFailoverTestService TestService { get; }
+
+        /// <summary>
+        /// Opens an HTTP/2 channel over TLS to the failover runtime at machineName:port with this
+        /// program's certificate; the runtime's certificate is accepted only when its thumbprint is
+        /// among the trusted ones. Throws when the certificate or the thumbprints cannot be loaded.
+        /// </summary>
+        public FailoverGrpcClient(string machineName, int port, ICertificateManager certificateManager)
+        {
+            // Run off the caller's thread, so a UI caller cannot deadlock on the awaits inside.
+            GenericResult<X509Certificate2> certificateResult = Task.Run(() => GetCertificate(certificateManager)).GetAwaiter().GetResult();
+            if (!certificateResult.Succeeded)
+            {
+                throw new InvalidOperationException(certificateResult.Error);
+            }
+
+            var handler = new SocketsHttpHandler
+            {
+                SslOptions = new SslClientAuthenticationOptions
+                {
+                    ClientCertificates = new X509CertificateCollection { certificateResult.Result },
+                    RemoteCertificateValidationCallback = (_, serverCertificate, _, _) =>
+                        serverCertificate != null && certificateManager.IsTrusted(serverCertificate as X509Certificate2 ?? X509CertificateLoader.LoadCertificate(serverCertificate.GetRawCertData()))
+                }
+            };
+
+            _channel = GrpcChannel.ForAddress($"https://{machineName}:{port}", new GrpcChannelOptions { HttpHandler = handler, DisposeHttpClient = true });
+            ConfigurationService = _channel.CreateGrpcService<IFailoverConfigurationService>();
+            MonitoringService = _channel.CreateGrpcService<IFailoverMonitoringService>();
+            ControlService = _channel.CreateGrpcService<IFailoverControlService>();
+            TestService = _channel.CreateGrpcService<IFailoverTestService>();
+        }
 
         /// <summary>
         /// Succeeds only if both the certificate and its thumbprints load. A certificate failure
