@@ -1,4 +1,5 @@
 using System;
+using TorbeTix.Failover.WPF.Dto;
 using TorbeTix.Failover.WPF.Helpers;
 using TELTATRA.BusinessCore.Interfaces;
 using System.Threading.Tasks;
