@@ -47,16 +47,11 @@ namespace TorbeTix.Failover.Runtime
             builder.Logging.AddProvider(new ServiceLoggerProvider(serviceLogger));
 
             var certificateManager = new CertificateManager(appSettings);
-            var certificate = await certificateManager.GetCertificate();
-            if (!certificate.Succeeded)
-                throw new InvalidOperationException(certificate.Error);
-            var thumbprints = await certificateManager.LoadThumbprints(false);
-            if (!thumbprints.Succeeded)
-                throw new InvalidOperationException(thumbprints.Error);
+            var certificate = await certificateManager.GetServerCertificateAsync();
 
             builder.WebHost.ConfigureKestrel(kestrel => kestrel.ConfigureHttpsDefaults(https =>
             {
-                https.ServerCertificate = certificate.Result;
+                https.ServerCertificate = certificate;
                 https.ClientCertificateMode = ClientCertificateMode.RequireCertificate;
                 https.ClientCertificateValidation = (clientCertificate, _, _) => certificateManager.IsTrusted(clientCertificate);
             }));

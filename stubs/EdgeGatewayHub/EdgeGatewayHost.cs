@@ -69,12 +69,7 @@ public sealed class EdgeGatewayHost : IAsyncDisposable
 
         var appSettings = new AppSettings(builder.Configuration, new ServiceLogger());
         var certificateManager = new CertificateManager(appSettings);
-        var certificate = await certificateManager.GetCertificate().ConfigureAwait(false);
-        if (!certificate.Succeeded)
-            throw new InvalidOperationException(certificate.Error);
-        var thumbprints = await certificateManager.LoadThumbprints(false).ConfigureAwait(false);
-        if (!thumbprints.Succeeded)
-            throw new InvalidOperationException(thumbprints.Error);
+        var certificate = await certificateManager.GetServerCertificateAsync().ConfigureAwait(false);
 
         var hubPort = appSettings.TryGetValue(HubPortKey, 59111);
         var cloudPort = appSettings.TryGetValue(CloudPortKey, 59112);
@@ -86,7 +81,7 @@ public sealed class EdgeGatewayHost : IAsyncDisposable
                 listen.Protocols = HttpProtocols.Http2;
                 listen.UseHttps(https =>
                 {
-                    https.ServerCertificate = certificate.Result;
+                    https.ServerCertificate = certificate;
                     https.ClientCertificateMode = ClientCertificateMode.RequireCertificate;
                     https.ClientCertificateValidation = (clientCertificate, _, _) => certificateManager.IsTrusted(clientCertificate);
                 });

@@ -23,16 +23,11 @@ namespace Win911.Stub
             var state = new Win911State(builder.Configuration);
 
             var certificateManager = new CertificateManager(new AppSettings(builder.Configuration, null));
-            var certificate = await certificateManager.GetCertificate();
-            if (!certificate.Succeeded)
-                throw new InvalidOperationException(certificate.Error);
-            var thumbprints = await certificateManager.LoadThumbprints(false);
-            if (!thumbprints.Succeeded)
-                throw new InvalidOperationException(thumbprints.Error);
+            var certificate = await certificateManager.GetServerCertificateAsync();
 
             builder.WebHost.ConfigureKestrel(kestrel => kestrel.ListenLocalhost(state.Port, listen => listen.UseHttps(https =>
             {
-                https.ServerCertificate = certificate.Result;
+                https.ServerCertificate = certificate;
                 https.ClientCertificateMode = ClientCertificateMode.RequireCertificate;
                 https.ClientCertificateValidation = (clientCertificate, _, _) => certificateManager.IsTrusted(clientCertificate);
             })));

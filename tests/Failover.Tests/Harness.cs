@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Security;
 using Grpc.Net.Client;
 using ProtoBuf.Grpc.Client;
 using TorbeTix.Failover.Common.ServiceContracts;
@@ -153,15 +152,7 @@ public sealed class RuntimeClient : IDisposable
         var certificateManager = new CertificateManager(Harness.Settings());
         var certificate = certificateManager.GetCertificate().GetAwaiter().GetResult();
         certificateManager.LoadThumbprints(false).GetAwaiter().GetResult();
-        var handler = new SocketsHttpHandler
-        {
-            SslOptions = new SslClientAuthenticationOptions
-            {
-                ClientCertificates = new X509CertificateCollection { certificate.Result },
-                RemoteCertificateValidationCallback = (_, serverCertificate, _, _) =>
-                    serverCertificate != null && certificateManager.IsTrusted(X509CertificateLoader.LoadCertificate(serverCertificate.GetRawCertData()))
-            }
-        };
+        var handler = certificateManager.CreateClientHandler(certificate.Result);
         _channel = GrpcChannel.ForAddress($"https://{machineName}:{port}", new GrpcChannelOptions { HttpHandler = handler, DisposeHttpClient = true });
         ConfigurationService = _channel.CreateGrpcService<IFailoverConfigurationService>();
         MonitoringService = _channel.CreateGrpcService<IFailoverMonitoringService>();

@@ -1,7 +1,7 @@
 using System.Net.Http;
-using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using TELTATRA.BusinessCore.MessageData;
+using TELTATRA.BusinessCore.Security;
 
 namespace TorbeTix.EdgeGateway.Common.Grpc
 {
@@ -13,18 +13,7 @@ namespace TorbeTix.EdgeGateway.Common.Grpc
         /// </summary>
         protected virtual GenericResult<HttpMessageHandler> CreateSocketsHandler(X509Certificate2 certificate)
         {
-            var handler = new SocketsHttpHandler
-            {
-                EnableMultipleHttp2Connections = true,
-                SslOptions = new SslClientAuthenticationOptions
-                {
-                    ClientCertificates = new X509CertificateCollection { certificate },
-                    RemoteCertificateValidationCallback = (_, serverCertificate, _, _) =>
-                        serverCertificate != null && _certificateManager.IsTrusted(serverCertificate as X509Certificate2 ?? X509CertificateLoader.LoadCertificate(serverCertificate.GetRawCertData()))
-                }
-            };
-
-            return new GenericResult<HttpMessageHandler>(handler);
+            return new GenericResult<HttpMessageHandler>(_certificateManager.CreateClientHandler(certificate));
         }
     }
 }

@@ -2,10 +2,10 @@ using Grpc.Net.Client;
 using ProtoBuf.Grpc.Client;
 using TorbeTix.Failover.Common.ServiceContracts;
 using System.Net.Http;
-using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using TELTATRA.BusinessCore.Interfaces;
 using TELTATRA.BusinessCore.MessageData;
+using TELTATRA.BusinessCore.Security;
 
 namespace TorbeTix.Failover.WPF.Services
 {
@@ -35,15 +35,7 @@ namespace TorbeTix.Failover.WPF.Services
                 throw new InvalidOperationException(certificateResult.Error);
             }
 
-            var handler = new SocketsHttpHandler
-            {
-                SslOptions = new SslClientAuthenticationOptions
-                {
-                    ClientCertificates = new X509CertificateCollection { certificateResult.Result },
-                    RemoteCertificateValidationCallback = (_, serverCertificate, _, _) =>
-                        serverCertificate != null && certificateManager.IsTrusted(serverCertificate as X509Certificate2 ?? X509CertificateLoader.LoadCertificate(serverCertificate.GetRawCertData()))
-                }
-            };
+            var handler = certificateManager.CreateClientHandler(certificateResult.Result);
 
             _channel = GrpcChannel.ForAddress($"https://{machineName}:{port}", new GrpcChannelOptions { HttpHandler = handler, DisposeHttpClient = true });
             ConfigurationService = _channel.CreateGrpcService<IFailoverConfigurationService>();

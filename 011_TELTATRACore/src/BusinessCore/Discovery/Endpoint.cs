@@ -1,13 +1,11 @@
 using System;
-using System.Net.Http;
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Grpc.Core;
 using Grpc.Net.Client;
 using TELTATRA.BusinessCore.Interfaces;
 using TELTATRA.BusinessCore.Interfaces.Services;
 using TELTATRA.BusinessCore.MessageData;
+using TELTATRA.BusinessCore.Security;
 using TELTATRA.Extensions;
 
 namespace TELTATRA.BusinessCore.Discovery
@@ -57,16 +55,7 @@ namespace TELTATRA.BusinessCore.Discovery
                 if (!thumbprints.Succeeded)
                     return new GenericResult<CallInvoker>(thumbprints);
 
-                var handler = new SocketsHttpHandler
-                {
-                    EnableMultipleHttp2Connections = true,
-                    SslOptions = new SslClientAuthenticationOptions
-                    {
-                        ClientCertificates = new X509CertificateCollection { certificate.Result },
-                        RemoteCertificateValidationCallback = (_, serverCertificate, _, _) =>
-                            serverCertificate != null && _certificateManager.IsTrusted(serverCertificate as X509Certificate2 ?? X509CertificateLoader.LoadCertificate(serverCertificate.GetRawCertData()))
-                    }
-                };
+                var handler = _certificateManager.CreateClientHandler(certificate.Result);
 
                 _channel?.Dispose();
                 var address = $"https://{Module.MachineName}:{Module.Port}";
