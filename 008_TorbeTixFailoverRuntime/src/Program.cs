@@ -9,6 +9,8 @@ using Microsoft.Extensions.Logging;
 using ProtoBuf.Grpc.Server;
 using TorbeTix.EdgeGateway.Common.Logger;
 using TorbeTix.Failover.Runtime.Activity;
+using TorbeTix.Failover.Runtime.Failover;
+using TorbeTix.Failover.Runtime.Monitoring;
 using TorbeTix.Failover.Runtime.Services;
 using TorbeTix.Failover.Runtime.Settings;
 using TELTATRA.BusinessCore.Helpers;
@@ -22,7 +24,8 @@ namespace TorbeTix.Failover.Runtime
     /// <summary>
     /// Starts the runtime: Kestrel over HTTPS with the certificate from settings (clients must
     /// present a trusted one), the four failover services on code-first gRPC, and the monitoring
-    /// of the systems named in the failover settings file (Failover:SettingsFile).
+    /// and automatic failover (<see cref="FailoverCoordinator"/>) of the systems named in the
+    /// failover settings file (Failover:SettingsFile).
     /// </summary>
     public class Program
     {
@@ -62,11 +65,15 @@ namespace TorbeTix.Failover.Runtime
             builder.Services.AddSingleton<IAppSettings>(appSettings);
             builder.Services.AddSingleton<ICertificateManager>(certificateManager);
             builder.Services.AddSingleton<IAsyncLockFactory, AsyncLockFactory>();
-            builder.Services.AddSingleton<IFailoverSettingsModel>(new FailoverSettingsModel(settingsFile));
+            var settingsModel = new FailoverSettingsModel(settingsFile);
+            builder.Services.AddSingleton<IFailoverSettingsModel>(settingsModel);
             // Module endpoints are given no navigation invoker: nothing here calls one.
             builder.Services.AddSingleton<IExternalServiceFactory>(services => new ExternalServiceFactory(
                 logger, appSettings, certificateManager, services.GetRequiredService<IAsyncLockFactory>(), null));
             builder.Services.AddSingleton<IActivityControllerFactory, ActivityControllerFactory>();
+            builder.Services.AddSingleton<IStatusObserverFactory, StatusObserverFactory>();
+            builder.Services.AddSingleton<FailoverCoordinator>();
+            builder.Services.AddHostedService(services => services.GetRequiredService<FailoverCoordinator>());
             builder.Services.AddSingleton<FailoverTestService>();
             builder.Services.AddSingleton<FailoverConfigurationService>();
             builder.Services.AddSingleton<FailoverMonitoringService>();
@@ -79,8 +86,11 @@ namespace TorbeTix.Failover.Runtime
             app.MapGrpcService<FailoverMonitoringService>();
             app.MapGrpcService<FailoverControlService>();
 
-            // Monitoring starts with the runtime, not with the first client.
-            app.Services.GetRequiredService<FailoverMonitoringService>();
+            // Monitoring and automatic failover start with the runtime, not with the first client:
+            // the coordinator wires itself only on OnUpdate, so it is handed the settings read from
+            // the file once.
+            app.Services.GetRequiredService<FailoverCoordinator>();
+            settingsModel.RaiseUpdate();
             logger.Log(LogType.INFO, 0, $"Failover runtime started; settings file {settingsFile}");
             return app;
         }

@@ -22,8 +22,11 @@ namespace Win911.Stub
         /// <summary>
         /// This system holds no failover licence.
         /// </summary>
-        public Task<GenericResult<bool>> CheckFailoverLicense() =>
-            Task.FromResult(new GenericResult<bool>(false, "This WIN-911 system is not licensed for Failover"));
+        public Task<GenericResult<bool>> CheckFailoverLicense()
+        {
+            Interlocked.Increment(ref _state.RefusedLicenseChecks);
+            return Task.FromResult(new GenericResult<bool>(false, "This WIN-911 system is not licensed for Failover"));
+        }
 
         public async IAsyncEnumerable<GenericResult<bool>> GetLiveStatus(CallContext context = default)
         {

@@ -34,6 +34,11 @@ namespace Win911.Stub
         public volatile bool Active;
 
         /// <summary>
+        /// How many failover licence checks the dispatcher has refused, that is every one asked.
+        /// </summary>
+        public int RefusedLicenseChecks;
+
+        /// <summary>
         /// How often the live feeds repeat the state.
         /// </summary>
         public TimeSpan Interval { get; }

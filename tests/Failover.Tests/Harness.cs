@@ -7,6 +7,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using TorbeTix.EdgeGateway.Common.Logger;
 using TorbeTix.Failover.Common.DTOs;
 using TELTATRA.BusinessCore.Helpers;
@@ -77,15 +78,19 @@ public static class Harness
         return app;
     }
 
+    public static int RefusedLicenseChecks(this WebApplication win911) =>
+        Volatile.Read(ref win911.Services.GetRequiredService<Win911.Stub.Win911State>().RefusedLicenseChecks);
+
     /// <summary>
     /// The runtime as its Program builds it, with a settings file naming the two systems.
     /// </summary>
-    public static async Task<Runtime> StartRuntime(int primaryPort, int secondaryPort)
+    public static async Task<Runtime> StartRuntime(int primaryPort, int secondaryPort, bool automaticFailover = false)
     {
         var settingsFile = TempFile();
         File.WriteAllText(settingsFile, $$"""
             { "PrimarySystemHost": "localhost", "PrimarySystemPort": {{primaryPort}},
-              "SecondarySystemHost": "localhost", "SecondarySystemPort": {{secondaryPort}} }
+              "SecondarySystemHost": "localhost", "SecondarySystemPort": {{secondaryPort}},
+              "IsAutomaticFailoverEnabled": {{(automaticFailover ? "true" : "false")}}, "ActivateSecondaryMinutesThreshold": 0 }
             """);
         var port = FreePort();
         var app = await TorbeTix.Failover.Runtime.Program.BuildAsync([

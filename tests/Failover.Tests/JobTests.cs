@@ -79,6 +79,24 @@ public class JobTests
     }
 
     [Fact]
+    public async Task AutomaticFailover_TriesToActivateTheSecondaryAndEndsAtTheLicenceRefusal()
+    {
+        int primaryPort = Harness.FreePort(), secondaryPort = Harness.FreePort();
+        var secondary = await Harness.StartWin911(secondaryPort, OverallStatus.Healthy);
+        await using var _ = new Stoppable(await Harness.StartWin911(primaryPort, OverallStatus.Error, failureConditionMet: true, active: true), secondary);
+        await using var runtime = await Harness.StartRuntime(primaryPort, secondaryPort, automaticFailover: true);
+
+        // The observers' own licence queries come first; every check after them is an attempt.
+        await runtime.Client.MonitoringService.GetLicenseStatusAsync();
+        var checks = secondary.RefusedLicenseChecks();
+        await runtime.Client.WaitForState(s => secondary.RefusedLicenseChecks() >= checks + 2);
+
+        var state = await runtime.Client.WaitForState(s => s.SecondarySystemStatus.ActivityStatus != ActivityStatus.Unreachable);
+        Assert.Equal(ActivityStatus.Standby, state.SecondarySystemStatus.ActivityStatus);
+        Assert.Equal(HealthStatus.Unhealthy, state.PrimarySystemStatus.HealthStatus);
+    }
+
+    [Fact]
     public async Task Configuration_IsSavedReadBackAndMonitoringMovesToTheNewHosts()
     {
         int primaryPort = Harness.FreePort(), secondaryPort = Harness.FreePort(), newPort = Harness.FreePort();

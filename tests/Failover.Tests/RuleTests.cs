@@ -44,24 +44,32 @@ public class RuleTests
     }
 
     [Fact]
-    public async Task ActivityController_SwitchesTheDispatcher()
+    public async Task AutomaticFailover_MakesNoAttemptWhileOffOrBeforeTheThreshold()
     {
         int primaryPort = Harness.FreePort(), secondaryPort = Harness.FreePort();
-        await using var _ = new Stoppable(await Harness.StartWin911(secondaryPort, OverallStatus.Healthy));
-        var settings = new FailoverSettingsModel(Harness.TempFile());
-        settings.Save(new FailoverSettings { PrimarySystemHost = "localhost", PrimarySystemPort = primaryPort, SecondarySystemHost = "localhost", SecondarySystemPort = secondaryPort });
-        var factory = ServiceFactory();
-        var controller = new ActivityControllerFactory(Harness.Logger(), settings, factory).CreateController(false);
-        using var observer = new StatusObserver(factory, Harness.Logger(), "localhost", secondaryPort);
-        Assert.Equal(ActivityStatus.Standby, await WaitFor(() => observer.CurrentStatus.ActivityStatus, a => a == ActivityStatus.Standby));
+        var secondary = await Harness.StartWin911(secondaryPort, OverallStatus.Healthy);
+        await using var _ = new Stoppable(await Harness.StartWin911(primaryPort, OverallStatus.Error, failureConditionMet: true), secondary);
+        await using var runtime = await Harness.StartRuntime(primaryPort, secondaryPort);
 
-        Assert.True((await controller.Activate()).Succeeded);
-        Assert.Equal(ActivityStatus.Active, await WaitFor(() => observer.CurrentStatus.ActivityStatus, a => a == ActivityStatus.Active));
-        Assert.True((await controller.Deactivate()).Succeeded);
-        Assert.Equal(ActivityStatus.Standby, await WaitFor(() => observer.CurrentStatus.ActivityStatus, a => a == ActivityStatus.Standby));
+        // Off, with the activate threshold 0; then on, with a threshold the primary has not reached.
+        for (var automaticFailover = false; ; automaticFailover = true)
+        {
+            await runtime.Client.MonitoringService.GetLicenseStatusAsync();
+            var checks = secondary.RefusedLicenseChecks();
+            var updates = 0;
+            await runtime.Client.WaitForState(s => s.IsAutomaticFailoverEnabled == automaticFailover &&
+                s.PrimarySystemStatus.HealthStatus == HealthStatus.Unhealthy && s.SecondarySystemStatus.ActivityStatus == ActivityStatus.Standby && ++updates > 12);
+            Assert.Equal(checks, secondary.RefusedLicenseChecks());
+            if (automaticFailover)
+                break;
 
-        var unreachable = new ActivityControllerFactory(Harness.Logger(), settings, factory).CreateController(true);
-        Assert.False((await unreachable.Activate()).Succeeded);
+            var saved = await runtime.Client.ConfigurationService.SaveConfigurationAsync(new FailoverConfigurationDto
+            {
+                PrimarySystemHost = "localhost", PrimarySystemPort = primaryPort, SecondarySystemHost = "localhost", SecondarySystemPort = secondaryPort,
+                IsAutomaticFailoverEnabled = true, ActivateSecondaryMinutesThreshold = 5
+            });
+            Assert.True(saved.Succeeded, saved.Error);
+        }
     }
 
     [Theory]

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Configuration;
+using TorbeTix.Failover.Common.Enums;
 using TorbeTix.Failover.Runtime.Services;
 using TorbeTix.Failover.Runtime.Settings;
 using TELTATRA.BusinessCore.Interfaces;
@@ -98,11 +99,15 @@ namespace TorbeTix.Failover.Runtime.Activity
         }
 
         /// <summary>
-        /// Returns false instead of throwing when the service cannot be obtained or the call fails;
-        /// only in the failure case is the exception message included.
+        /// Returns false instead of throwing when the licence check refuses, the service cannot be
+        /// obtained or the call fails; only in the failure case is the exception message included.
         /// </summary>
         public async Task<GenericResult<bool>> Activate()
         {
+            var license = await CheckLicense();
+            if (!license.Succeeded)
+                return license;
+
             try
             {
                 _logger.Log(LogType.Information, $"Obtaining dispatcher service for {_host}");
@@ -142,6 +147,10 @@ namespace TorbeTix.Failover.Runtime.Activity
         /// </summary>
         public async Task<GenericResult<bool>> Deactivate()
         {
+            var license = await CheckLicense();
+            if (!license.Succeeded)
+                return license;
+
             try
             {
                 _logger.Log(LogType.Information, $"Obtaining dispatcher service for {_host}");
@@ -172,6 +181,34 @@ namespace TorbeTix.Failover.Runtime.Activity
             }
 
             return new GenericResult<bool>(true);
+        }
+
+        /// <summary>
+        /// The failover licence check that every switch passes first, manual or automatic: a failed
+        /// result, logged, unless this server's dispatcher reports it licensed for Failover.
+        /// </summary>
+        private async Task<GenericResult<bool>> CheckLicense()
+        {
+            var system = _isPrimary ? SystemType.Primary : SystemType.Secondary;
+            string refusal;
+            try
+            {
+                var (success, dispatcherService) = await _dispatcherServiceFactory.TryCreateStandbyActivateObserverService(_host, _port);
+                if (!success)
+                    refusal = $"Unable to reach the dispatcher of the {system} system at {_host}:{_port}";
+                else if ((await dispatcherService.CheckFailoverLicense()).Result)
+                    return new GenericResult<bool>(true);
+                else
+                    refusal = $"The {system} system {_host}:{_port} is not licensed for Failover";
+            }
+            catch (System.Exception ex)
+            {
+                _logger.LogException(ex, 0, $"Error when checking the failover licence of {_host}:{_port}");
+                refusal = $"Unable to check the failover licence of the {system} system at {_host}:{_port}: {ex.Message}";
+            }
+
+            _logger.Log(LogType.Warning, 0, refusal);
+            return new GenericResult<bool>(false, refusal);
         }
 
         /// <summary>

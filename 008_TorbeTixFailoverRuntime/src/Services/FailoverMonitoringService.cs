@@ -7,39 +7,35 @@ using System.Threading.Tasks;
 using TorbeTix.Failover.Common.DTOs;
 using TorbeTix.Failover.Common.Enums;
 using TorbeTix.Failover.Common.ServiceContracts;
+using TorbeTix.Failover.Runtime.Failover;
 using TorbeTix.Failover.Runtime.Monitoring;
 using TorbeTix.Failover.Runtime.Settings;
-using TELTATRA.BusinessCore.Interfaces;
 
 namespace TorbeTix.Failover.Runtime.Services
 {
     /// <summary>
-    /// Watches both configured systems with one <see cref="StatusObserver"/> each, made again when
-    /// the settings change, and streams a <see cref="FailoverStateDto"/> on every status update.
+    /// Streams a <see cref="FailoverStateDto"/> of the <see cref="FailoverCoordinator"/>'s two
+    /// observed systems on every status update and settings change, and answers the licence query
+    /// from the coordinator's latest licence status.
     /// </summary>
-    public class FailoverMonitoringService : IFailoverMonitoringService, IDisposable
+    public class FailoverMonitoringService : IFailoverMonitoringService
     {
         /// <summary>
-        /// How long a licence query waits for an observer's first dispatcher connection.
+        /// How long a licence query waits for the observers' first dispatcher connections.
         /// </summary>
         private static readonly TimeSpan LicenseTimeout = TimeSpan.FromSeconds(10);
 
-        private readonly IExternalServiceFactory _externalServiceFactory;
+        private readonly FailoverCoordinator _coordinator;
         private readonly IFailoverSettingsModel _settings;
-        private readonly ILogger _logger;
-        private readonly object _sync = new();
-        private IStatusObserver _primaryObserver;
-        private IStatusObserver _secondaryObserver;
 
         private event Action<FailoverStateDto> StateUpdated;
 
-        public FailoverMonitoringService(IExternalServiceFactory externalServiceFactory, IFailoverSettingsModel settings, ILogger logger)
+        public FailoverMonitoringService(FailoverCoordinator coordinator, IFailoverSettingsModel settings)
         {
-            _externalServiceFactory = externalServiceFactory;
+            _coordinator = coordinator;
             _settings = settings;
-            _logger = logger;
-            _settings.OnUpdate += _ => CreateObservers();
-            CreateObservers();
+            _coordinator.StatusUpdated += _ => StateUpdated?.Invoke(GetState());
+            _settings.OnUpdate += _ => StateUpdated?.Invoke(GetState());
         }
 
         public async IAsyncEnumerable<FailoverStateDto> GetFailoverStateStream([EnumeratorCancellation] CancellationToken cancellationToken = default)
@@ -64,93 +60,29 @@ namespace TorbeTix.Failover.Runtime.Services
 
         public async ValueTask<LicenseStatusDto> GetLicenseStatusAsync()
         {
-            IStatusObserver primary, secondary;
-            lock (_sync)
-            {
-                primary = _primaryObserver;
-                secondary = _secondaryObserver;
-            }
-
-            var primaryLicensed = IsLicensed(primary);
-            var secondaryLicensed = IsLicensed(secondary);
-            return new LicenseStatusDto
-            {
-                IsPrimaryLicensed = await primaryLicensed,
-                IsSecondaryLicensed = await secondaryLicensed
-            };
-        }
-
-        public void Dispose()
-        {
-            lock (_sync)
-            {
-                DisposeObservers();
-            }
-        }
-
-        private static async Task<bool> IsLicensed(IStatusObserver observer)
-        {
-            if (observer == null)
-                return false;
+            var licenseStatus = _coordinator.LatestLicenseStatus;
+            if (licenseStatus == null)
+                return new LicenseStatusDto();
 
             try
             {
-                return await observer.IsFailoverLicensed.WaitAsync(LicenseTimeout);
+                var (primaryLicensed, secondaryLicensed) = await licenseStatus.WaitAsync(LicenseTimeout);
+                return new LicenseStatusDto { IsPrimaryLicensed = primaryLicensed, IsSecondaryLicensed = secondaryLicensed };
             }
             catch (TimeoutException)
             {
-                return false;
+                return new LicenseStatusDto();
             }
         }
-
-        private void CreateObservers()
-        {
-            lock (_sync)
-            {
-                DisposeObservers();
-                if (_settings.IsEmpty)
-                {
-                    _logger.Log(LogType.WARN, 0, "No failover systems are configured; monitoring is idle");
-                }
-                else
-                {
-                    _primaryObserver = new StatusObserver(_externalServiceFactory, _logger, _settings.PrimarySystemHost, _settings.PrimarySystemPort);
-                    _secondaryObserver = new StatusObserver(_externalServiceFactory, _logger, _settings.SecondarySystemHost, _settings.SecondarySystemPort);
-                    _primaryObserver.StatusUpdated += OnStatusUpdated;
-                    _secondaryObserver.StatusUpdated += OnStatusUpdated;
-                }
-            }
-
-            StateUpdated?.Invoke(GetState());
-        }
-
-        private void DisposeObservers()
-        {
-            foreach (var observer in new[] { _primaryObserver, _secondaryObserver })
-            {
-                if (observer == null)
-                    continue;
-                observer.StatusUpdated -= OnStatusUpdated;
-                observer.Dispose();
-            }
-
-            _primaryObserver = null;
-            _secondaryObserver = null;
-        }
-
-        private void OnStatusUpdated(SystemStatus status) => StateUpdated?.Invoke(GetState());
 
         private FailoverStateDto GetState()
         {
-            lock (_sync)
+            return new FailoverStateDto
             {
-                return new FailoverStateDto
-                {
-                    PrimarySystemStatus = ToDto(_primaryObserver?.CurrentStatus),
-                    SecondarySystemStatus = ToDto(_secondaryObserver?.CurrentStatus),
-                    IsAutomaticFailoverEnabled = _settings.IsAutomaticFailoverEnabled
-                };
-            }
+                PrimarySystemStatus = ToDto(_coordinator.PrimaryStatus),
+                SecondarySystemStatus = ToDto(_coordinator.SecondaryStatus),
+                IsAutomaticFailoverEnabled = _settings.IsAutomaticFailoverEnabled
+            };
         }
 
         private static SystemStatusDto ToDto(SystemStatus status)

@@ -23,6 +23,11 @@ namespace TorbeTix.Failover.Runtime.Settings
 
         public event Action<IFailoverSettings> OnUpdate;
 
+        /// <summary>
+        /// Raises OnUpdate with the current settings without writing them, as at start.
+        /// </summary>
+        public void RaiseUpdate() => OnUpdate?.Invoke(this);
+
         public void Save(IFailoverSettings settings)
         {
             lock (_sync)

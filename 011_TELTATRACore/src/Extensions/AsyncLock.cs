@@ -16,9 +16,9 @@ namespace TELTATRA.Extensions
     {
         private readonly SemaphoreSlim _semaphore = new(1, 1);
 
-        public async ValueTask<T> ExecuteAsync<T>(Func<ValueTask<T>> action)
+        public async ValueTask<T> ExecuteAsync<T>(Func<ValueTask<T>> action, CancellationToken cancellationToken = default)
         {
-            await _semaphore.WaitAsync().ConfigureAwait(false);
+            await _semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
                 return await action().ConfigureAwait(false);
@@ -28,6 +28,13 @@ namespace TELTATRA.Extensions
                 _semaphore.Release();
             }
         }
+
+        public async Task ExecuteAsync(Func<Task> action, CancellationToken cancellationToken) =>
+            await ExecuteAsync(async () =>
+            {
+                await action().ConfigureAwait(false);
+                return true;
+            }, cancellationToken).ConfigureAwait(false);
 
         public void Dispose() => _semaphore.Dispose();
     }

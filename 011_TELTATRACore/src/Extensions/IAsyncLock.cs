@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace TELTATRA.Extensions
@@ -8,7 +9,9 @@ namespace TELTATRA.Extensions
     /// </summary>
     public interface IAsyncLock : IDisposable
     {
-        ValueTask<T> ExecuteAsync<T>(Func<ValueTask<T>> action);
+        ValueTask<T> ExecuteAsync<T>(Func<ValueTask<T>> action, CancellationToken cancellationToken = default);
+
+        Task ExecuteAsync(Func<Task> action, CancellationToken cancellationToken);
     }
 
     public interface IAsyncLockFactory

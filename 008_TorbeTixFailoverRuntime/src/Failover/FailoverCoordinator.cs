@@ -1,12 +1,14 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using TorbeTix.Failover.WPF.Activity;
-using TorbeTix.Failover.WPF.Settings;
-using TorbeTix.Failover.WPF.Status;
+using TorbeTix.Failover.Common.Enums;
+using TorbeTix.Failover.Runtime.Activity;
+using TorbeTix.Failover.Runtime.Monitoring;
+using TorbeTix.Failover.Runtime.Settings;
 using TELTATRA.BusinessCore.Interfaces;
+using ActivityStatus = TorbeTix.Failover.Common.Enums.ActivityStatus;
 
-namespace TorbeTix.Failover.WPF.Failover
+namespace TorbeTix.Failover.Runtime.Failover
 {
     /// <summary>
     /// Watches the primary and secondary servers and switches the secondary between active and
@@ -14,7 +16,7 @@ namespace TorbeTix.Failover.WPF.Failover
     /// settings updates, not in ExecuteAsync.
     /// </summary>
     public class FailoverCoordinator : Microsoft.Extensions.Hosting.BackgroundService,
-        IFailoverViewModelProvider, IFailoverLicenseStatusProvider
+        IFailoverLicenseStatusProvider
     {
         private readonly IStatusObserverFactory _statusObserverFactory;
         private readonly IActivityControllerFactory _activityControllerFactory;
@@ -36,9 +38,17 @@ namespace TorbeTix.Failover.WPF.Failover
         /// activation or deactivation request.
         /// </summary>
         private TELTATRA.Extensions.IAsyncLock _primaryStatusLock;
-        
-        public FailoverViewModel PrimaryFailoverViewModel { get; init; }
-        public FailoverViewModel SecondaryFailoverViewModel { get; init; }
+
+        /// <summary>
+        /// Raised with each status update of either system; the monitoring stream reports it.
+        /// </summary>
+        public event Action<SystemStatus> StatusUpdated;
+
+        /// <summary>
+        /// Null until the first non-empty settings update arrives.
+        /// </summary>
+        public SystemStatus PrimaryStatus => _primaryStatusObserver?.CurrentStatus;
+        public SystemStatus SecondaryStatus => _secondaryStatusObserver?.CurrentStatus;
 
         /// <summary>
         /// Null until the first non-empty settings update arrives.
@@ -52,9 +62,6 @@ namespace TorbeTix.Failover.WPF.Failover
             IFailoverSettingsModel failoverSettingsModel,
             ILogger logger)
         {
-            PrimaryFailoverViewModel = new FailoverViewModel();
-            SecondaryFailoverViewModel = new FailoverViewModel();
-
             _statusObserverFactory = statusObserverFactory;
             _activityControllerFactory = activityControllerFactory;
             _failoverSettingsModel = failoverSettingsModel;
@@ -69,6 +76,16 @@ namespace TorbeTix.Failover.WPF.Failover
         {
             // Returns at once; the work is event driven from settings and status updates.
             return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Ends the observers' reconnect loops when the runtime stops.
+        /// </summary>
+        public override void Dispose()
+        {
+            _primaryStatusObserver?.Dispose();
+            _secondaryStatusObserver?.Dispose();
+            base.Dispose();
         }
 
         private void HandleFailoverSettingsUpdate(IFailoverSettings settings)
@@ -96,8 +113,6 @@ namespace TorbeTix.Failover.WPF.Failover
             }
 
             _primaryActivityController = _activityControllerFactory.CreateController(true);
-            // Only the secondary view model gets this coordinator as its license status provider.
-            PrimaryFailoverViewModel.Initialize(_primaryActivityController, null);
 
             if (_secondaryStatusObserver != null)
             {
@@ -125,7 +140,6 @@ namespace TorbeTix.Failover.WPF.Failover
             }
 
             _secondaryActivityController = _activityControllerFactory.CreateController(false);
-            SecondaryFailoverViewModel.Initialize(_secondaryActivityController, this);
         }
 
         /// <summary>
@@ -135,7 +149,7 @@ namespace TorbeTix.Failover.WPF.Failover
         {
             await _primaryStatusLock.ExecuteAsync(async () =>
             {
-                PrimaryFailoverViewModel.HandleStatusUpdate(currentStatus);
+                StatusUpdated?.Invoke(currentStatus);
 
                 // Ignore any events where the process has just started up as it hasn't been accurately calculated, it'll reflect
                 // the healthy/otherwise equal to the current server time
@@ -201,7 +215,7 @@ namespace TorbeTix.Failover.WPF.Failover
 
         private void HandleSecondaryStatusUpdate(SystemStatus currentStatus)
         {
-            SecondaryFailoverViewModel.HandleStatusUpdate(currentStatus);
+            StatusUpdated?.Invoke(currentStatus);
         }
 
         /// <summary>

@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
-using TorbeTix.Failover.WPF.Settings;
+using TorbeTix.Failover.Runtime.Settings;
 
-namespace TorbeTix.Failover.WPF.Failover
+namespace TorbeTix.Failover.Runtime.Failover
 {
     /// <summary>
     /// Licensing tuple: Item1 is the primary, Item2 the secondary.

@@ -1,4 +1,4 @@
-namespace TorbeTix.Failover.WPF.Status
+namespace TorbeTix.Failover.Runtime.Monitoring
 {
     /// <summary>
     /// Creates an observer bound to one host and port.
