@@ -1,5 +1,7 @@
+using Grpc.Core;
 using Microsoft.Extensions.DependencyInjection;
 using TorbeTix.EdgeGateway.Common.Communication;
+using TorbeTix.EdgeGateway.Common.Contracts;
 using TorbeTix.EdgeGateway.Common.Dto.HttpService;
 using Xunit;
 
@@ -73,8 +75,11 @@ public class HttpCallProxyTests
         await using var site = Test.SiteServices();
         var proxy = site.GetRequiredService<IHttpCallProxy>();
         await proxy.SetGatewayAsync(Test.Gateway(hub, echo.Url)).WaitAsync(Test.Timeout);
+        var channel = (await site.GetRequiredService<IChannelCache>().GetChannelAsync(new("127.0.0.1", hubPort))).Result;
 
         await hub.DisposeAsync();
+        // Until the site has seen the stopped host close its connection, a call would go out on it.
+        await channel.WaitForStateChangedAsync(ConnectivityState.Ready).WaitAsync(Test.Timeout);
         await using var restarted = await Test.StartHubAsync(hubPort, cloudPort);
         var response = await proxy.PostAsync("api/x", "{}").WaitAsync(Test.Timeout);
 
