@@ -1,7 +1,5 @@
 using TorbeTix.Failover.Common.DTOs;
 using TorbeTix.Failover.Common.Enums;
-using TorbeTix.Failover.Runtime.Activity;
-using ActivityStatus = TorbeTix.Failover.Common.Enums.ActivityStatus;
 using TorbeTix.Failover.Runtime.Monitoring;
 using TorbeTix.Failover.Runtime.Services;
 using TorbeTix.Failover.Runtime.Settings;
@@ -52,7 +50,16 @@ public class RuleTests
         await using var runtime = await Harness.StartRuntime(primaryPort, secondaryPort);
 
         // Off, with the activate threshold 0; then on, with a threshold the primary has not reached.
-        for (var automaticFailover = false; ; automaticFailover = true)
+        await AssertNoAttempt(automaticFailover: false);
+        var saved = await runtime.Client.ConfigurationService.SaveConfigurationAsync(new FailoverConfigurationDto
+        {
+            PrimarySystemHost = "localhost", PrimarySystemPort = primaryPort, SecondarySystemHost = "localhost", SecondarySystemPort = secondaryPort,
+            IsAutomaticFailoverEnabled = true, ActivateSecondaryMinutesThreshold = 5
+        });
+        Assert.True(saved.Succeeded, saved.Error);
+        await AssertNoAttempt(automaticFailover: true);
+
+        async Task AssertNoAttempt(bool automaticFailover)
         {
             await runtime.Client.MonitoringService.GetLicenseStatusAsync();
             var checks = secondary.RefusedLicenseChecks();
@@ -60,15 +67,6 @@ public class RuleTests
             await runtime.Client.WaitForState(s => s.IsAutomaticFailoverEnabled == automaticFailover &&
                 s.PrimarySystemStatus.HealthStatus == HealthStatus.Unhealthy && s.SecondarySystemStatus.ActivityStatus == ActivityStatus.Standby && ++updates > 12);
             Assert.Equal(checks, secondary.RefusedLicenseChecks());
-            if (automaticFailover)
-                break;
-
-            var saved = await runtime.Client.ConfigurationService.SaveConfigurationAsync(new FailoverConfigurationDto
-            {
-                PrimarySystemHost = "localhost", PrimarySystemPort = primaryPort, SecondarySystemHost = "localhost", SecondarySystemPort = secondaryPort,
-                IsAutomaticFailoverEnabled = true, ActivateSecondaryMinutesThreshold = 5
-            });
-            Assert.True(saved.Succeeded, saved.Error);
         }
     }
 
