@@ -90,7 +90,8 @@ namespace Failover_62490_2024R2SP1
                     // compared again here.
                     if (objManagementObject["Name"].ToString() == programName)
                     {
-                        if (!(Boolean)(objManagementObject.InvokeMethod("Uninstall", null)))
+                        // WMI answers 0 for a successful uninstall.
+                        if (0 == Convert.ToUInt32(objManagementObject.InvokeMethod("Uninstall", null)))
                         {
                             return;
                         }
@@ -102,9 +103,9 @@ namespace Failover_62490_2024R2SP1
                 }
                 catch
                 {
-                    // Any failure during the query result handling ends the attempt silently,
-                    // leaving the wait loop to observe the result.
-                    return;
+                    // A failed uninstall ends the program with its error instead of leaving the
+                    // wait loop to wait for an entry that stays.
+                    throw;
                 }
             }
         }

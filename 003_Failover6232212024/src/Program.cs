@@ -85,16 +85,17 @@ namespace Failover_623221_2024
             // Backslashes and single quotes are escaped so the name stays one literal inside the
             // WQL string.
             string escapedName = (programName ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
-            ManagementObjectSearcher MOS = new ManagementObjectSearcher($"SELECT * FROM Win32_Product WHERE Name = '{escapedName}'");
-            foreach (ManagementObject mob in MOS.Get())
+            using ManagementObjectSearcher MOS = new ManagementObjectSearcher($"SELECT * FROM Win32_Product WHERE Name = '{escapedName}'");
+            using ManagementObjectCollection products = MOS.Get();
+            foreach (ManagementObject mob in products)
             {
                 try
                 {
                     //this is to get the Product name
                     if (mob["Name"].ToString() == programName)
                     {
-                        //this is to call the uninstall method
-                        if (false == (bool)mob.InvokeMethod("Uninstall", null))
+                        //this is to call the uninstall method; WMI answers 0 for success
+                        if (0 == Convert.ToUInt32(mob.InvokeMethod("Uninstall", null)))
                         {
                             return;
                         }
@@ -103,7 +104,9 @@ namespace Failover_623221_2024
                 }
                 catch
                 {
-                    return;
+                    // A failed uninstall ends the program with its error instead of waiting for
+                    // an entry that stays.
+                    throw;
                 }
             }
         }

@@ -74,7 +74,8 @@ namespace FO62430
                     // Only an exact, case-sensitive match on Name is uninstalled.
                     if (mo["Name"].ToString() == programName)
                     {
-                        if (!(bool)mo.InvokeMethod("Uninstall", null))
+                        // WMI answers 0 for a successful uninstall.
+                        if (0 == Convert.ToUInt32(mo.InvokeMethod("Uninstall", null)))
                             return;
                         else
                             throw new Exception("Unable to uninstall a targeted component of WIN-911");
@@ -82,7 +83,8 @@ namespace FO62430
                 }
                 catch
                 {
-                    return;
+                    // A failed uninstall ends the program with its error.
+                    throw;
                 }
             }
         }

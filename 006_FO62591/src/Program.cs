@@ -84,7 +84,7 @@ namespace FO62591
 					if (product["Name"].ToString() == programName)
 					{
 						// A non-UInt32 or non-zero return counts as failure; the catch below
-						// swallows it and stops trying further matches.
+						// passes it on, so the program ends with it.
 						if (!(product.InvokeMethod("Uninstall", null) is UInt32 result)
 							|| result != 0)
 						{
@@ -95,7 +95,7 @@ namespace FO62591
 				}
 				catch
 				{
-					return;
+					throw;
 				}
 			}
 		}

@@ -10,7 +10,7 @@ using Microsoft.Win32;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         internal const string UninstallKey = @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall";
 
@@ -47,9 +47,13 @@ namespace System.Management
             }
             return new ManagementObjectCollection(products);
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> _objects;
 
@@ -59,6 +63,10 @@ namespace System.Management
         }
 
         public IEnumerator GetEnumerator() => _objects.GetEnumerator();
+
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>
