@@ -3,6 +3,7 @@ using TorbeTix.Cloud.Common.Broadcast;
 using TorbeTix.Cloud.ServiceBus.Server.Dto;
 using TorbeTix.EdgeGateway.Common.Communication;
 using TorbeTix.EdgeGateway.Common.Contracts;
+using TorbeTix.EdgeGateway.Common.Logger;
 using Xunit;
 
 namespace EdgeGateway.Tests;
@@ -55,6 +56,30 @@ public class KeyRefreshTests
             Assert.Equal("old key", Test.FromQueueMessage<Greeting>(site, queueInfo.Key, Assert.Single(hub.ServiceBus.GetSent(gateway.SiteId))).Data.Text);
             Assert.Contains("Failed to refresh Runtime master key", File.ReadAllText(log));
             await queue.StopAsync().WaitAsync(Test.Timeout);
+        }
+        finally
+        {
+            Test.StopLogging();
+        }
+    }
+
+    [Fact]
+    public async Task A_renewal_that_throws_is_logged_and_tried_again_a_period_later()
+    {
+        var log = Test.LogToFile();
+        try
+        {
+            using var refresh = new KeyRefresh(Test.Settings(new() { ["RuntimeKeyRefreshInDays"] = "0.00001" }), new ServiceLogger());
+            var calls = 0;
+
+            await refresh.StartAsync(Test.QueueInfo(DateTime.Now.AddDays(-1)), () =>
+            {
+                Interlocked.Increment(ref calls);
+                throw new HttpRequestException("network down");
+            }).AsTask().WaitAsync(Test.Timeout);
+
+            await Test.EventuallyAsync(() => Volatile.Read(ref calls) >= 2 ? "again" : null);
+            Assert.Contains("Failed to refresh Runtime master key.\nnetwork down", File.ReadAllText(log));
         }
         finally
         {

@@ -43,6 +43,36 @@ public class LoggingAndRetryTests
     }
 
     [Fact]
+    public async Task No_message_is_lost_while_another_thread_changes_the_redacted_items()
+    {
+        var log = Test.LogToFile("Warning", "File");
+        var logger = new ServiceLogger();
+        try
+        {
+            using var stop = new CancellationTokenSource();
+            var churn = Task.Run(() =>
+            {
+                for (var i = 0; !stop.IsCancellationRequested; i++)
+                {
+                    logger.AddToRedactedList($"item {i}");
+                    logger.RemoveFromRedactedList($"item {i - 1}");
+                }
+            });
+
+            for (var i = 0; i < 2000; i++)
+                logger.Log(LogType.Warning, $"entry {i};");
+            stop.Cancel();
+            await churn;
+
+            Assert.Equal(2000, System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(log), @"entry \d+;").Count);
+        }
+        finally
+        {
+            Test.StopLogging();
+        }
+    }
+
+    [Fact]
     public async Task ActionRetry_retries_with_each_delay_until_the_action_succeeds()
     {
         var log = Test.LogToFile();

@@ -87,7 +87,9 @@ namespace TorbeTix.EdgeGateway.Common.Communication
             {
                 var currentGateway = _gateway.Value;
 
-                return await RequestAsync(new HttpRequest(type, new Uri($"{currentGateway?.CloudUrl.TrimEnd('/')}/{requestUri.TrimStart('/')}"))
+                // Without a gateway the address stays relative, and the request below answers that
+                // the proxy is not started.
+                return await RequestAsync(new HttpRequest(type, new Uri($"{currentGateway?.CloudUrl.TrimEnd('/')}/{requestUri.TrimStart('/')}", UriKind.RelativeOrAbsolute))
                 {
                     Content = content,
                     Gateway = currentGateway,

@@ -91,8 +91,16 @@ namespace TorbeTix.EdgeGateway.Common.Communication
 
         private async ValueTask RefreshKeyAsync()
         {
-            // If StartAsync has not stored a delegate, this call throws.
-            var refreshKeyDelegate = await _refreshKeyDelegate.Value().ConfigureAwait(false);
+            // A delegate that throws counts as a failed renewal, so the next check is still set up.
+            GenericResult<QueueInfo> refreshKeyDelegate;
+            try
+            {
+                refreshKeyDelegate = await _refreshKeyDelegate.Value().ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                refreshKeyDelegate = new GenericResult<QueueInfo>(false, ex.Message);
+            }
 
             GenericResult<QueueInfo> response = refreshKeyDelegate;
             if (!response.Succeeded || response.Result == null)
@@ -136,8 +144,8 @@ namespace TorbeTix.EdgeGateway.Common.Communication
         }
 
         /// <summary>
-        /// This is async void because it is a timer event handler. An exception here is not
-        /// observed by any caller.
+        /// This is async void because it is a timer event handler; a failed renewal is logged in
+        /// RefreshKeyAsync.
         /// </summary>
         private async void HandleRefreshTimerOnElapsed(object sender, ElapsedEventArgs e)
         {

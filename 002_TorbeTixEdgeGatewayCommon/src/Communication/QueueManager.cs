@@ -170,7 +170,17 @@ namespace TorbeTix.EdgeGateway.Common.Communication
             serverProxy.ReceiverConnectionResumed += HandleReceiverConnectionResumed;
             serverProxy.ReceiverDisconnected += HandleReceiverDisconnected;
 
-            await serverProxy.StartAsync().ConfigureAwait(false);
+            try
+            {
+                await serverProxy.StartAsync().ConfigureAwait(false);
+            }
+            catch
+            {
+                // A proxy that failed to start is detached and disposed before the failure is
+                // passed on.
+                await DisposeServerProxyAsync(serverProxy).ConfigureAwait(false);
+                throw;
+            }
 
             // The proxy is published only after it has started, so SendMessageAsync never sees a
             // proxy that is not running.
@@ -258,7 +268,7 @@ namespace TorbeTix.EdgeGateway.Common.Communication
             }
         }
 
-        private void HandleKeyUpdated(object sender, Cloud.Common.CloudApiDto.QueueInfo e)
+        private async void HandleKeyUpdated(object sender, Cloud.Common.CloudApiDto.QueueInfo e)
         {
             // The existing QueueInfo is updated in place so its Name and Namespace are kept. If no
             // info is stored yet, the update is ignored.
@@ -274,8 +284,15 @@ namespace TorbeTix.EdgeGateway.Common.Communication
             // The key update runs fire-and-forget, so its failures are not observed here.
             _ = _serverProxy.Value?.UpdateEncryptionKeyAsync(ConvertEncryptionKey(e.Key));
 
-            // Notify all active connections of the key change
-            NotifyConnectionsAsync(e.Key, e.KeyDate);
+            try
+            {
+                // Notify all active connections of the key change
+                await NotifyConnectionsAsync(e.Key, e.KeyDate).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogException(ex);
+            }
         }
 
         private async ValueTask NotifyConnectionsAsync(string key, DateTime keyDate)
@@ -298,7 +315,9 @@ namespace TorbeTix.EdgeGateway.Common.Communication
 
         private async Task NotifyConnectionAsync(string email, QueueKeyUpdateNotification keyNotification)
         {
-            await SendMessageAsync(new Message<QueueKeyUpdateNotification>(email, keyNotification)).ConfigureAwait(false);
+            var result = await SendMessageAsync(new Message<QueueKeyUpdateNotification>(email, keyNotification)).ConfigureAwait(false);
+            if (!result.Succeeded)
+                _logger.Log(LogType.Error, $"Failed to send the new queue key to {email}. {result.Error}");
         }
 
         #endregion

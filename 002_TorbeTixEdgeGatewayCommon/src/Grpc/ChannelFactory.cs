@@ -45,6 +45,8 @@ namespace TorbeTix.EdgeGateway.Common.Grpc
 				GrpcChannel.ForAddress($"https://{configuration.Host}", new GrpcChannelOptions
 				{
 					HttpHandler = createHttpMessageHandleResult.Result,
+					// The handler is made for this channel alone, so it goes with the channel.
+					DisposeHttpClient = true,
 					MaxReceiveMessageSize = maxReceiveMessageSize,
 					MaxSendMessageSize = maxSendMessageSize
 				}));
@@ -101,7 +103,8 @@ namespace TorbeTix.EdgeGateway.Common.Grpc
 				// The RegKey named "UBR" gives the Update Build Revision number.
 				var updateBuildRevision = (int)Registry.GetValue(RegKeyWindowsNtCurrent, "UBR", 0);
 
-				var isWindowsServer = string.Equals("Server", installationType, System.StringComparison.OrdinalIgnoreCase);
+				// "Server" and "Server Core" installations are both servers.
+				var isWindowsServer = installationType?.StartsWith("Server", System.StringComparison.OrdinalIgnoreCase) == true;
 
 				if (!int.TryParse(currentBuildNumberValue, out var currentBuildNumber))
 				{

@@ -91,9 +91,12 @@ namespace TorbeTix.EdgeGateway.Common.Logger
         {
             // Null, empty and duplicate entries are skipped, so each secret is listed once and an
             // empty string never matches every message.
-            if (!string.IsNullOrEmpty(redactedItem) && !RedactedItemCollection.Contains(redactedItem))
+            lock (RedactedItemCollection)
             {
-                RedactedItemCollection.Add(redactedItem);
+                if (!string.IsNullOrEmpty(redactedItem) && !RedactedItemCollection.Contains(redactedItem))
+                {
+                    RedactedItemCollection.Add(redactedItem);
+                }
             }
         }
 
@@ -104,7 +107,10 @@ namespace TorbeTix.EdgeGateway.Common.Logger
         public void RemoveFromRedactedList(string redactedItem)
         {
             // Removing an item that is not listed does nothing.
-            RedactedItemCollection.Remove(redactedItem);
+            lock (RedactedItemCollection)
+            {
+                RedactedItemCollection.Remove(redactedItem);
+            }
         }
 
         ///<inheritdoc />
@@ -162,8 +168,15 @@ namespace TorbeTix.EdgeGateway.Common.Logger
             try
             {
                 // Every registered item is replaced case-insensitively with the display
-                // placeholder, so a secret appears in no sink in any casing.
-                foreach (var item in RedactedItemCollection.Where(item => !string.IsNullOrEmpty(item)))
+                // placeholder, so a secret appears in no sink in any casing. A copy taken under the
+                // lock is walked, so other threads may add or remove items meanwhile.
+                string[] redactedItems;
+                lock (RedactedItemCollection)
+                {
+                    redactedItems = RedactedItemCollection.ToArray();
+                }
+
+                foreach (var item in redactedItems.Where(item => !string.IsNullOrEmpty(item)))
                 {
                     if (information.Contains(item, System.StringComparison.OrdinalIgnoreCase))
                     {
