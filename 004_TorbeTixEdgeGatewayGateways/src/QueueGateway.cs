@@ -107,21 +107,22 @@ public class QueueGateway : IQueueGateway
 
         UpdateIsSiteConnected(true, siteStreamingId);
 
-        var connectionResumedMessage = new MessageResponse {ResponseType = MessageResponseType.Ping};
-        yield return connectionResumedMessage;
-
-        // Linked to disposal, so DisposeAsync ends open streams even while the gRPC call is still
-        // alive.
-        using var combinedToken = CancellationTokenSource.CreateLinkedTokenSource
-        (
-            grpcCancellationToken,
-            _gatewayDisposedTokenSource.Token
-        );
-
         // The read sits in an inner try/catch and the yield sits outside it, because C# forbids
-        // yield return inside a try block that has a catch clause.
+        // yield return inside a try block that has a catch clause. The first ping is inside the
+        // try too, so a consumer that stops after it still reaches the finally block.
         try
         {
+            var connectionResumedMessage = new MessageResponse {ResponseType = MessageResponseType.Ping};
+            yield return connectionResumedMessage;
+
+            // Linked to disposal, so DisposeAsync ends open streams even while the gRPC call is
+            // still alive.
+            using var combinedToken = CancellationTokenSource.CreateLinkedTokenSource
+            (
+                grpcCancellationToken,
+                _gatewayDisposedTokenSource.Token
+            );
+
             await using var reader = ReadMessagesAsync(combinedToken.Token).GetAsyncEnumerator();
 
             while (true)

@@ -42,7 +42,16 @@ namespace TorbeTix.EdgeGateway.Gateways
             _logger.Log(LogType.Verbose, $"Starting Queue Gateway for site {request.SiteName} ({request.Configuration.SiteId})...");
 
             var newGateway = _gatewayFactory.Create(request.SiteName, request.Configuration, request.Gateway);
-            await newGateway.StartAsync().ConfigureAwait(false);
+            try
+            {
+                await newGateway.StartAsync().ConfigureAwait(false);
+            }
+            catch
+            {
+                // A gateway that failed to start is disposed before the failure is passed on.
+                await DisposeGatewayAsync(newGateway).ConfigureAwait(false);
+                throw;
+            }
 
             // Handlers are attached only after StartAsync completes, so changes raised during
             // startup are neither logged nor relayed.
@@ -133,17 +142,22 @@ namespace TorbeTix.EdgeGateway.Gateways
             // register for changes
             this.SiteConnectionChanged += HandleNotifyConnectedSites;
 
-            // write initial
-            yield return GetHubState();
-
-            // notify changes
-            await foreach (var updatedState in GetConnectedSitesFromChannelAsync(connectedSitesChannel, cancellationToken).ConfigureAwait(false))
+            try
             {
-                yield return updatedState;
-            }
+                // write initial
+                yield return GetHubState();
 
-            // unregister for changes
-            this.SiteConnectionChanged -= HandleNotifyConnectedSites;
+                // notify changes
+                await foreach (var updatedState in GetConnectedSitesFromChannelAsync(connectedSitesChannel, cancellationToken).ConfigureAwait(false))
+                {
+                    yield return updatedState;
+                }
+            }
+            finally
+            {
+                // unregister for changes, also when the consumer stops reading early
+                this.SiteConnectionChanged -= HandleNotifyConnectedSites;
+            }
         }
 
         private static async IAsyncEnumerable<HubState> GetConnectedSitesFromChannelAsync(Channel<HubState> channel, [EnumeratorCancellation] CancellationToken cancellationToken)

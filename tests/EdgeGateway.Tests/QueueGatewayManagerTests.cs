@@ -1,5 +1,7 @@
+using System.Reflection;
 using EdgeGatewayHub;
 using TorbeTix.Cloud.ServiceBus.Common;
+using TorbeTix.Cloud.ServiceBus.Common.Queue;
 using TorbeTix.Cloud.ServiceBus.Common.Queue.Dto;
 using TorbeTix.EdgeGateway.Common.Dto;
 using TorbeTix.EdgeGateway.Common.Dto.QueueService;
@@ -55,6 +57,63 @@ public class QueueGatewayManagerTests
 
         await manager.StopAsync(siteId);
         Assert.Equal(PingResponseType.NotFound, (await manager.PingAsync(siteId)).ResponseType);
+    }
+
+    [Fact]
+    public async Task Consumers_that_stop_after_the_first_item_leave_no_handler_and_no_connected_site()
+    {
+        var (manager, _) = Create();
+        await using var _ = manager;
+        var siteId = Guid.NewGuid();
+        await manager.StartAsync(Start(siteId, "Site A"));
+
+        await using (var sites = manager.GetConnectedSitesAsync(default).GetAsyncEnumerator())
+            Assert.True(await sites.MoveNextAsync());
+        Assert.Null(typeof(QueueGatewayManager).GetField("SiteConnectionChanged", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(manager));
+
+        await using (var stream = manager.ReceiveMessagesAsync(siteId, default).GetAsyncEnumerator())
+            Assert.True(await stream.MoveNextAsync());
+        await using var after = manager.GetConnectedSitesAsync(default).GetAsyncEnumerator();
+        Assert.True(await after.MoveNextAsync());
+        Assert.Empty(after.Current.ConnectedSites);
+    }
+
+    [Fact]
+    public async Task A_gateway_that_fails_to_start_is_disposed_and_not_kept()
+    {
+        var bus = new UnreachableServiceBus();
+        var manager = new QueueGatewayManager(new QueueGatewayFactory(bus, new ServiceLogger()), new ServiceLogger(), Test.Settings(new()));
+        await using var _ = manager;
+        var siteId = Guid.NewGuid();
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => manager.StartAsync(Start(siteId, "Site A")).AsTask());
+
+        Assert.True(bus.Disposed);
+        Assert.Equal(PingResponseType.NotFound, (await manager.PingAsync(siteId)).ResponseType);
+    }
+
+    /// <summary>
+    /// A Service Bus whose connection cannot be opened.
+    /// </summary>
+    private sealed class UnreachableServiceBus : IServiceBusConnectionFactory, IServiceBusConnection
+    {
+        public bool Disposed { get; private set; }
+#pragma warning disable CS0067
+        public event AsyncEventHandler<MessageReceivedInternalEventArgs>? MessageReceived;
+        public event EventHandler<ReceiverException>? ReceiverDisconnected;
+        public event EventHandler? ReceiverConnectionResumed;
+#pragma warning restore CS0067
+
+        public IServiceBusConnection Create(ConnectionConfiguration configuration) => this;
+        public ValueTask InitializeAsync() => throw new InvalidOperationException("The bus cannot be reached");
+        public ValueTask<Result> SendAsync(QueueMessage message, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public ValueTask<Result> SendWithConfirmationAsync(QueueMessage message, SendOptions options, CancellationToken cancellationToken) => throw new NotSupportedException();
+
+        public ValueTask DisposeAsync()
+        {
+            Disposed = true;
+            return ValueTask.CompletedTask;
+        }
     }
 
     [Fact]
