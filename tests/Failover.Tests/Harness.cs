@@ -69,11 +69,11 @@ public static class Harness
 
     public static string TempFile() => Path.Combine(Directory, Guid.NewGuid().ToString("N") + ".json");
 
-    public static async Task<WebApplication> StartWin911(int port, OverallStatus status, bool failureConditionMet = false, bool active = false, string host = "localhost")
+    public static async Task<WebApplication> StartWin911(int port, OverallStatus status, bool failureConditionMet = false, bool active = false, string host = "localhost", double intervalSeconds = 0.5)
     {
         var app = await Win911.Stub.Program.BuildAsync([
             "--Port", $"{port}", "--Host", host, "--Status", $"{status}", "--FailureConditionMet", $"{failureConditionMet}",
-            "--Active", $"{active}", "--IntervalSeconds", "0.5", "--Logging:LogLevel:Default", "None", .. CertificateArgs]);
+            "--Active", $"{active}", "--IntervalSeconds", intervalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture), "--Logging:LogLevel:Default", "None", .. CertificateArgs]);
         await app.StartAsync();
         return app;
     }

@@ -20,9 +20,9 @@ public class RuleTests
         return new ExternalServiceFactory(Harness.Logger(), settings, new CertificateManager(settings), new AsyncLockFactory(), null);
     }
 
-    private static async Task<T> WaitFor<T>(Func<T> read, Func<T, bool> match)
+    private static async Task<T> WaitFor<T>(Func<T> read, Func<T, bool> match, int seconds = 15)
     {
-        for (var i = 0; i < 150 && !match(read()); i++)
+        for (var i = 0; i < seconds * 10 && !match(read()); i++)
             await Task.Delay(100);
         return read();
     }
@@ -39,6 +39,20 @@ public class RuleTests
 
         var health = await WaitFor(() => observer.CurrentStatus.HealthStatus, h => h != HealthStatus.Unreachable);
         Assert.Equal(expected, health);
+    }
+
+    [Fact]
+    public async Task Status_OfAFeedThatFallsSilentBecomesUnreachable()
+    {
+        var port = Harness.FreePort();
+        await using var _ = new Stoppable(await Harness.StartWin911(port, OverallStatus.Healthy, active: true, intervalSeconds: 3600));
+        using var observer = new StatusObserver(ServiceFactory(), Harness.Logger(), "localhost", port);
+        await WaitFor(() => (observer.CurrentStatus.HealthStatus, observer.CurrentStatus.ActivityStatus), s => s == (HealthStatus.Healthy, ActivityStatus.Active));
+
+        // The streams stay open but send nothing more: 60 to 70 s later the silence monitor ends them.
+        var status = await WaitFor(() => (observer.CurrentStatus.HealthStatus, observer.CurrentStatus.ActivityStatus),
+            s => s == (HealthStatus.Unreachable, ActivityStatus.Unreachable), seconds: 90);
+        Assert.Equal((HealthStatus.Unreachable, ActivityStatus.Unreachable), status);
     }
 
     [Fact]

@@ -19,6 +19,10 @@ namespace TorbeTix.Failover.Runtime.Monitoring
     {
         private bool _disposed = false;
         /// <summary>
+        /// Cancelled by Dispose; each stream's token is linked to it, so an idle stream ends too.
+        /// </summary>
+        private readonly CancellationTokenSource _disposedTokenSource = new CancellationTokenSource();
+        /// <summary>
         /// All three timings are in milliseconds: retry after 30 s, declare a feed silent after 60
         /// s, and check for silence every 10 s. A silent feed is therefore noticed between 60 and
         /// 70 s after its last item.
@@ -62,7 +66,7 @@ namespace TorbeTix.Failover.Runtime.Monitoring
             IsFailoverLicensed = licensedTcs.Task;
 
             // The loops are started without being awaited and keep running until Dispose sets
-            // _disposed. Their exceptions are handled inside the loops.
+            // _disposed and cancels their streams. Their exceptions are handled inside the loops.
             Task.Run(async () => { await UpdateActivityStatus(host, port, licensedTcs); });
             Task.Run(async () => { await UpdateHealthStatus(host, port); });
         }
@@ -86,7 +90,7 @@ namespace TorbeTix.Failover.Runtime.Monitoring
 
                     _logger.Log(LogType.INFO, 0, $"StatusObserver {host} - Connected to health status service, monitoring live status");
 
-                    using var cts = new CancellationTokenSource();
+                    using var cts = CancellationTokenSource.CreateLinkedTokenSource(_disposedTokenSource.Token);
                     var lastStatusTime = DateTime.Now;
                     // The timeout monitor cancels cts, which ends the stream; the exception marks
                     // the system unreachable.
@@ -94,8 +98,7 @@ namespace TorbeTix.Failover.Runtime.Monitoring
 
                     await foreach (var result in statusService.GetLiveStatus(cts.Token))
                     {
-                        // Dispose is seen only between items or between reconnect attempts, so a
-                        // blocked stream keeps the loop alive after Dispose.
+                        // Dispose also cancels the stream, so an idle stream ends as well.
                         if (_disposed)
                             return;
 
@@ -159,7 +162,7 @@ namespace TorbeTix.Failover.Runtime.Monitoring
 
                     _logger.Log(LogType.INFO, 0, $"StatusObserver {host} - Connected to activity status service, monitoring live status");
 
-                    using var cts = new CancellationTokenSource();
+                    using var cts = CancellationTokenSource.CreateLinkedTokenSource(_disposedTokenSource.Token);
                     var lastStatusTime = DateTime.Now;
                     var timeoutTask = StartTimeoutMonitor(cts, () => lastStatusTime, host, "Activity");
 
@@ -318,7 +321,7 @@ namespace TorbeTix.Failover.Runtime.Monitoring
             }
         }
 
-        public void Dispose() { _disposed = true; }
+        public void Dispose() { _disposed = true; _disposedTokenSource.Cancel(); }
     }
 
     public class SystemStatus
