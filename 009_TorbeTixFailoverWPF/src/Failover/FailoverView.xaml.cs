@@ -308,7 +308,8 @@ public class FailoverViewModel : BaseViewModel
                 _requestedStatus = TorbeTix.Failover.Common.Enums.ActivityStatus.Active;
                 _requestInProgress = true;
                 
-                _ = Task.Run(async () => await EnableDisabledButtonOnDelay(_cancellationTokenSource.Token));
+                // Started on the UI thread, so the fallback resumes there after its delay.
+                _ = EnableDisabledButtonOnDelay(_cancellationTokenSource.Token);
             }
             else
             {
@@ -353,7 +354,8 @@ public class FailoverViewModel : BaseViewModel
                 _requestedStatus = TorbeTix.Failover.Common.Enums.ActivityStatus.Standby;
                 _requestInProgress = true;
                 
-                _ = Task.Run(async () => await EnableDisabledButtonOnDelay(_cancellationTokenSource.Token));
+                // Started on the UI thread, so the fallback resumes there after its delay.
+                _ = EnableDisabledButtonOnDelay(_cancellationTokenSource.Token);
             }
             else
             {

@@ -19,9 +19,9 @@ public class ScreenSizeProvider
         double height = Math.Round(primaryScreenHeight * ScreenSizePercentage);
         double width = Math.Round(primaryScreenWidth * ScreenSizePercentage);
 
-        // Landscape and square screens are sized from the height, portrait screens from the width,
-        // so the 16:9 box stays within the scaled screen.
-        return primaryScreenHeight <= primaryScreenWidth ? CalculateAspectRatio16_9BasedOnHeight(height) : CalculateAspectRatio16_9BasedOnWidth(width);
+        // Screens at least as wide as 16:9 are sized from the height, narrower ones (4:3, 5:4,
+        // portrait) from the width, so the 16:9 box stays within the scaled screen.
+        return primaryScreenHeight * 16 <= primaryScreenWidth * 9 ? CalculateAspectRatio16_9BasedOnHeight(height) : CalculateAspectRatio16_9BasedOnWidth(width);
     }
 
     public bool IsSmallScreen()

@@ -46,6 +46,11 @@ namespace TorbeTix.Failover.WPF.Helpers
         public void LaunchSCU()
         {
             var pathToSCU = _appSettings.Configuration["PathToSCU"];
+            if (pathToSCU == null)
+            {
+                return;
+            }
+
             if (File.Exists(pathToSCU))
             {
                 Process.Start(pathToSCU);

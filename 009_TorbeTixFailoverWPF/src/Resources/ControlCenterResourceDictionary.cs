@@ -7,7 +7,7 @@ namespace TorbeTix.Failover.WPF.Resources
     /// Exports this type under the ResourceDictionary contract for System.Composition.
     /// </summary>
     [Export(typeof(ResourceDictionary))]
-    public class ControlCenterResourceDictionary
+    public class ControlCenterResourceDictionary : ResourceDictionary
     {
     }
 }

@@ -57,7 +57,7 @@ namespace TorbeTix.Failover.WPF.Settings
                 // Opened read-only. If the Run key is missing, OpenSubKey returns null, the call
                 // below throws, and the box stays unchecked. The value name is matched ignoring
                 // case.
-                var regKey = Registry.CurrentUser.OpenSubKey(StartupWindowsRegistry, false);
+                using var regKey = Registry.CurrentUser.OpenSubKey(StartupWindowsRegistry, false);
                 StartWithWindowsCheckBox.IsChecked = regKey.GetValueNames().Any(n => string.Equals(n, RegistryValueName, StringComparison.OrdinalIgnoreCase));
             }
             catch (Exception ex)
@@ -87,7 +87,7 @@ namespace TorbeTix.Failover.WPF.Settings
         {
             try
             {
-                var regKey = Registry.CurrentUser.OpenSubKey(StartupWindowsRegistry, writable: true);
+                using var regKey = Registry.CurrentUser.OpenSubKey(StartupWindowsRegistry, writable: true);
                 if (isEnabled)
                 {
                     // Starts the .exe that sits beside this assembly (its name is taken from the
