@@ -17,7 +17,7 @@ public sealed class UninstallerTests : IDisposable
         { "src/Failover_62490_2024R2SP1", "Failover_62490_2024R2SP1", "{7DAFBEC1-219F-43B7-998A-41E137EA9124}", "6.24.9.0" },
         { "src/Failover_623221_2024", "Failover_623221_2024", "{C1D39641-FF10-49BB-8DE3-60221D424EE0}", "6.23.22.1" },
         { "src/FO62430", "FO62430", "{65CDF615-C8F6-4EE8-B7B3-8C9BCE57C5DE}", "6.24.3.0" },
-        { "006_FO62591/src", "FO62591", "{670A9AB3-4810-4686-A13E-D4F2E0C9375F}", "6.25.9.1" },
+        { "src/FO62591", "FO62591", "{670A9AB3-4810-4686-A13E-D4F2E0C9375F}", "6.25.9.1" },
     };
 
     [Theory]
