@@ -84,28 +84,20 @@ namespace Failover_62490_2024R2SP1
                 // It's possible that the program found does not match the programName exactly, e.g.
                 // programName is "Messenger" but found programName is "Windows Messenger".
                 // Hence make sure that found programName maches programName before uninstalling
-                try
+                // Only an exact name match is uninstalled, because the query result is
+                // compared again here.
+                if (objManagementObject["Name"].ToString() == programName)
                 {
-                    // Only an exact name match is uninstalled, because the query result is
-                    // compared again here.
-                    if (objManagementObject["Name"].ToString() == programName)
+                    // WMI answers 0 for a successful uninstall; a failure ends the program with
+                    // its error instead of leaving the wait loop to wait for an entry that stays.
+                    if (0 == Convert.ToUInt32(objManagementObject.InvokeMethod("Uninstall", null)))
                     {
-                        // WMI answers 0 for a successful uninstall.
-                        if (0 == Convert.ToUInt32(objManagementObject.InvokeMethod("Uninstall", null)))
-                        {
-                            return;
-                        }
-                        else
-                        {
-                            throw new Exception("Unable to uninstall a targeted component of WIN-911");
-                        }
+                        return;
                     }
-                }
-                catch
-                {
-                    // A failed uninstall ends the program with its error instead of leaving the
-                    // wait loop to wait for an entry that stays.
-                    throw;
+                    else
+                    {
+                        throw new Exception("Unable to uninstall a targeted component of WIN-911");
+                    }
                 }
             }
         }
