@@ -21,7 +21,7 @@ namespace Failover_623221_2024
             {
                 // Stop the running process first so it is not running while the product is
                 // uninstalled.
-                Program.KillProcess(_szProcessName);
+                KillProcess(_szProcessName);
                 Remove();
             }
             else
@@ -33,11 +33,11 @@ namespace Failover_623221_2024
         private static void Detect()
         {
             // Reads the 32-bit uninstall entry for this product code under Wow6432Node.
-            string szKey = string.Format(@"HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{{C1D39641-FF10-49BB-8DE3-60221D424EE0}}");
+            string szKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{C1D39641-FF10-49BB-8DE3-60221D424EE0}";
             // GetValue yields the "" default when the value is absent and null when the key itself
             // is missing; either way the comparison below is false.
-            string SetupExePath = Registry.GetValue(szKey, "DisplayVersion", "") as string;
-            _Status = SetupExePath == "6.23.22.1";
+            string displayVersion = Registry.GetValue(szKey, "DisplayVersion", "") as string;
+            _Status = displayVersion == "6.23.22.1";
 
             if (true == _Status)
             {
@@ -89,24 +89,16 @@ namespace Failover_623221_2024
             using ManagementObjectCollection products = MOS.Get();
             foreach (ManagementObject mob in products)
             {
-                try
+                //this is to get the Product name
+                if (mob["Name"].ToString() == programName)
                 {
-                    //this is to get the Product name
-                    if (mob["Name"].ToString() == programName)
+                    //this is to call the uninstall method; WMI answers 0 for success. A failed
+                    //uninstall ends the program with its error instead of waiting for an entry that stays.
+                    if (0 == Convert.ToUInt32(mob.InvokeMethod("Uninstall", null)))
                     {
-                        //this is to call the uninstall method; WMI answers 0 for success
-                        if (0 == Convert.ToUInt32(mob.InvokeMethod("Uninstall", null)))
-                        {
-                            return;
-                        }
-                        throw new Exception("Unable to uninstall a targeted component of WIN-911");
+                        return;
                     }
-                }
-                catch
-                {
-                    // A failed uninstall ends the program with its error instead of waiting for
-                    // an entry that stays.
-                    throw;
+                    throw new Exception("Unable to uninstall a targeted component of WIN-911");
                 }
             }
         }
