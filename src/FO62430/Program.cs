@@ -1,9 +1,7 @@
-#pragma warning disable 8632,8608,8602,8618,8625,8766
 using System;
 using System.Management;
-using M = Microsoft.Win32;
+using Microsoft.Win32;
 using System.Diagnostics;
-using NA = System.Console;
 
 namespace FO62430
 {
@@ -17,14 +15,14 @@ namespace FO62430
                 KillProcess(_szProcessName);
                 RemoveFO62430();
             }
-            else NA.Beep(500, 500);
+            else Console.Beep(500, 500);
         }
 
         static void DetectFO62430()
         {
             // GetValue gives null when the key is missing and "" when the value is missing, and a
             // non-string value becomes null through "as". All of these leave _Status false.
-            _Status = (M.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{65CDF615-C8F6-4EE8-B7B3-8C9BCE57C5DE}", "DisplayVersion", "") as string == "6.24.3.0");
+            _Status = (Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{65CDF615-C8F6-4EE8-B7B3-8C9BCE57C5DE}", "DisplayVersion", "") as string == "6.24.3.0");
             if (_Status) _szDisplayVersion = "6.24.3.0";
             else _szDisplayVersion = "";
         }
@@ -69,22 +67,14 @@ namespace FO62430
             ManagementObjectSearcher objMOS = new ManagementObjectSearcher(string.Format("SELECT * FROM Win32_Product WHERE Name = '{0}'", escapedName));
             foreach (ManagementObject mo in objMOS.Get())
             {
-                try
+                // Only an exact, case-sensitive match on Name is uninstalled.
+                if (mo["Name"].ToString() == programName)
                 {
-                    // Only an exact, case-sensitive match on Name is uninstalled.
-                    if (mo["Name"].ToString() == programName)
-                    {
-                        // WMI answers 0 for a successful uninstall.
-                        if (0 == Convert.ToUInt32(mo.InvokeMethod("Uninstall", null)))
-                            return;
-                        else
-                            throw new Exception("Unable to uninstall a targeted component of WIN-911");
-                    }
-                }
-                catch
-                {
-                    // A failed uninstall ends the program with its error.
-                    throw;
+                    // WMI answers 0 for a successful uninstall; a failure ends the program with its error.
+                    if (0 == Convert.ToUInt32(mo.InvokeMethod("Uninstall", null)))
+                        return;
+                    else
+                        throw new Exception("Unable to uninstall a targeted component of WIN-911");
                 }
             }
         }
