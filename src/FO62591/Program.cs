@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using System;
 using System.Management;
 using System.Diagnostics;
-using System.Security.Principal;
 using System.Threading;
 
 namespace FO62591
@@ -16,11 +15,11 @@ namespace FO62591
 
 		static void Main(string[] args)
 		{
-			Program.DetectFO62591();
+			DetectFO62591();
 			if (_Status)
 			{
-				Program.KillProcess(_szProcessName);
-				Program.RemoveFO62591();
+				KillProcess(_szProcessName);
+				RemoveFO62591();
 				return;
 			}
 			Console.Beep(500, 500);
@@ -61,7 +60,7 @@ namespace FO62591
 				for (int i = 0; _Status && i < 24; i++)
 				{
 					// The check runs before the sleep, so each pass waits after checking.
-					Program.DetectFO62591();
+					DetectFO62591();
 					Thread.Sleep(1100);
 					if (!_Status)
 					{
@@ -79,23 +78,16 @@ namespace FO62591
 
 			foreach (ManagementObject product in searcher.Get())
 			{
-				try
+				if (product["Name"].ToString() == programName)
 				{
-					if (product["Name"].ToString() == programName)
+					// A non-UInt32 or non-zero return counts as failure, and the program ends
+					// with it.
+					if (!(product.InvokeMethod("Uninstall", null) is UInt32 result)
+						|| result != 0)
 					{
-						// A non-UInt32 or non-zero return counts as failure; the catch below
-						// passes it on, so the program ends with it.
-						if (!(product.InvokeMethod("Uninstall", null) is UInt32 result)
-							|| result != 0)
-						{
-							throw new Exception("Unable to uninstall a targeted component of WIN-911");
-						}
-						return;
+						throw new Exception("Unable to uninstall a targeted component of WIN-911");
 					}
-				}
-				catch
-				{
-					throw;
+					return;
 				}
 			}
 		}
