@@ -64,9 +64,9 @@ namespace TorbeTix.EdgeGateway.Gateways
             // nothing was replaced.
             IQueueGateway oldGateway = null;
             _gateways.AddOrUpdate(newGateway.SiteId, newGateway,
-                (key, oldServer) =>
+                (key, existingGateway) =>
                 {
-                    oldGateway = oldServer;
+                    oldGateway = existingGateway;
                     return newGateway;
                 });
 
@@ -82,7 +82,7 @@ namespace TorbeTix.EdgeGateway.Gateways
 
         public async ValueTask<PingResponse> PingAsync(Guid siteId)
         {
-            var gatewayResult = GetServer(siteId);
+            var gatewayResult = GetGateway(siteId);
             if (!gatewayResult.IsSucceeded)
             {
                 return new PingResponse
@@ -100,7 +100,7 @@ namespace TorbeTix.EdgeGateway.Gateways
 
         public async ValueTask<Result> SendAsync(SendRequest request, CancellationToken cancellationToken)
         {
-            var gatewayResult = GetServer(request.SiteId);
+            var gatewayResult = GetGateway(request.SiteId);
             // The NotFound failure is passed through as a plain Result.
             if (!gatewayResult.IsSucceeded) { return new Result(gatewayResult); }
 
@@ -109,7 +109,7 @@ namespace TorbeTix.EdgeGateway.Gateways
 
         public IAsyncEnumerable<MessageResponse> ReceiveMessagesAsync(Guid siteId, CancellationToken cancellationToken)
         {
-            var gatewayResult = GetServer(siteId);
+            var gatewayResult = GetGateway(siteId);
             // An unknown site yields a single NotFound message rather than throwing or returning
             // an empty stream.
             if (!gatewayResult.IsSucceeded) { return ReturnQueueNotFoundAsync(); }
@@ -199,7 +199,7 @@ namespace TorbeTix.EdgeGateway.Gateways
             };
         }
 
-        private Result<IQueueGateway> GetServer(Guid siteId)
+        private Result<IQueueGateway> GetGateway(Guid siteId)
         {
             if (!_gateways.TryGetValue(siteId, out var gateway))
             {
