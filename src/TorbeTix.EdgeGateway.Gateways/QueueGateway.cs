@@ -178,10 +178,6 @@ public class QueueGateway : IQueueGateway
         await EnqueueMessage(response).ConfigureAwait(false);
     }
 
-    /// <summary>
-    /// Raised from a timer thread, so exceptions here are not observed by any caller; Closed is
-    /// raised only after disposal has finished.
-    /// </summary>
     protected virtual void HandleReceiverDisconnected(object? sender, ReceiverException e)
     {
         _logger.LogException(e, 0,
@@ -201,6 +197,10 @@ public class QueueGateway : IQueueGateway
         EnqueueMessage(response).ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// Raised from a timer thread, so exceptions here are not observed by any caller; Closed is
+    /// raised only after disposal has finished.
+    /// </summary>
     protected virtual async void HandleCloseGatewayTimerElapsed(object? sender, System.Timers.ElapsedEventArgs e)
     {
         await DisposeAsync().ConfigureAwait(false);
