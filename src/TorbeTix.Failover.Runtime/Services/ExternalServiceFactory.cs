@@ -74,8 +74,7 @@ public class ExternalServiceFactory : IExternalServiceFactory
     {
         using var navigationEndpoint = GetNavigationEndpoint(navigationMachineName, port);
         var endPointInvoker = new EndpointInvoker<INavigationMapService>(new NoActionPortMismatch(), _logger);
-        var response = await endPointInvoker.TryInvokeAsync(s => s.GetAllModulesInformation(), navigationEndpoint);
-        return response;
+        return await endPointInvoker.TryInvokeAsync(s => s.GetAllModulesInformation(), navigationEndpoint);
     }
 
     /// <summary>
@@ -90,8 +89,7 @@ public class ExternalServiceFactory : IExternalServiceFactory
             MachineName = navigationMachineName,
             Port = port
         };
-        var endpoint = new Endpoint(appServerModuleInformation, _lockFactory, _appSettings, _certificateManager, _logger, null);
-        return endpoint;
+        return new Endpoint(appServerModuleInformation, _lockFactory, _appSettings, _certificateManager, _logger, null);
     }
 
     /// <summary>
