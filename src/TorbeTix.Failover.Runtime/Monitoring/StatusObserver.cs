@@ -166,7 +166,7 @@ namespace TorbeTix.Failover.Runtime.Monitoring
                     var lastStatusTime = DateTime.Now;
                     var timeoutTask = StartTimeoutMonitor(cts, () => lastStatusTime, host, "Activity");
 
-                    await foreach (var result2 in result.dispatcherService.GetLiveStatus(cts.Token))
+                    await foreach (var liveStatus in result.dispatcherService.GetLiveStatus(cts.Token))
                     {
                         if (_disposed)
                             return;
@@ -179,7 +179,7 @@ namespace TorbeTix.Failover.Runtime.Monitoring
 
                         lastStatusTime = DateTime.Now;
 
-                        if (result2.Result)
+                        if (liveStatus.Result)
                         {
                             UpdateStatus(ActivityStatus.Active);
                         }
