@@ -8,16 +8,6 @@ using System.Threading.Tasks;
 
 namespace TorbeTix.Failover.Runtime.Activity
 {
-    /// <summary>
-    /// Activity state of a server as reported by its status observer.
-    /// </summary>
-    public enum ActivityStatus
-    {
-        Unreachable,
-        Active,
-        Standby,
-    }
-
     public interface IActivityControllerFactory
     {
         IActivityController CreateController(bool isPrimary);

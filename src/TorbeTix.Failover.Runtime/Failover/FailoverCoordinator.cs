@@ -6,7 +6,6 @@ using TorbeTix.Failover.Runtime.Activity;
 using TorbeTix.Failover.Runtime.Monitoring;
 using TorbeTix.Failover.Runtime.Settings;
 using TELTATRA.BusinessCore.Interfaces;
-using ActivityStatus = TorbeTix.Failover.Common.Enums.ActivityStatus;
 
 namespace TorbeTix.Failover.Runtime.Failover
 {
