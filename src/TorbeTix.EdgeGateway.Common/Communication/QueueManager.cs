@@ -95,7 +95,7 @@ namespace TorbeTix.EdgeGateway.Common.Communication
             // can try again.
             try
             {
-                await StarServerProxy();
+                await StartServerProxy();
             }
             catch
             {
@@ -161,7 +161,7 @@ namespace TorbeTix.EdgeGateway.Common.Communication
         /// </summary>
         private static byte[] ConvertEncryptionKey(string key) => Convert.FromBase64String(key);
 
-        private async Task StarServerProxy()
+        private async Task StartServerProxy()
         {
             var serverProxy = await GetServerAsync().ConfigureAwait(false);
 

@@ -76,12 +76,12 @@ namespace TorbeTix.EdgeGateway.Common.Grpc
 
 			// On factory failure the cached channel is replaced with null, so the next call tries
 			// to build again.
-			UpdateGrpcChanel(channelResult.Succeeded ? channelResult.Result : null);
+			UpdateGrpcChannel(channelResult.Succeeded ? channelResult.Result : null);
 
 			return channelResult;
 		}
 
-		private void UpdateGrpcChanel(GrpcChannel newChannel)
+		private void UpdateGrpcChannel(GrpcChannel newChannel)
 		{
 			// The old channel is disposed before the new one is stored; a dispose error is only
 			// logged so the swap still happens.
@@ -147,7 +147,7 @@ namespace TorbeTix.EdgeGateway.Common.Grpc
 
 			// Passing null disposes the current channel and raises ChannelRecreated with no
 			// channel.
-			UpdateGrpcChanel(null);
+			UpdateGrpcChannel(null);
 			_asyncLock.Dispose();
 		}
 	}

@@ -33,10 +33,10 @@ namespace TorbeTix.EdgeGateway.Common.Grpc
 		{
 			// Builds a new handler for each channel, so a rebuilt channel gets a fresh HTTP
 			// handler chain.
-			var createHttpMessageHandleResult = await CreateHttpMessageHandleAsync(configuration.Host);
+			var createHttpMessageHandlerResult = await CreateHttpMessageHandlerAsync(configuration.Host);
 
-			if (!createHttpMessageHandleResult.Succeeded)
-				return new GenericResult<GrpcChannel>(createHttpMessageHandleResult);
+			if (!createHttpMessageHandlerResult.Succeeded)
+				return new GenericResult<GrpcChannel>(createHttpMessageHandlerResult);
 
 			var maxReceiveMessageSize = configuration.MaxReceiveMessageSizeInBytes;
 			var maxSendMessageSize = configuration.MaxSendMessageSizeInBytes;
@@ -44,7 +44,7 @@ namespace TorbeTix.EdgeGateway.Common.Grpc
 			return new GenericResult<GrpcChannel>(
 				GrpcChannel.ForAddress($"https://{configuration.Host}", new GrpcChannelOptions
 				{
-					HttpHandler = createHttpMessageHandleResult.Result,
+					HttpHandler = createHttpMessageHandlerResult.Result,
 					// The handler is made for this channel alone, so it goes with the channel.
 					DisposeHttpClient = true,
 					MaxReceiveMessageSize = maxReceiveMessageSize,
@@ -52,7 +52,7 @@ namespace TorbeTix.EdgeGateway.Common.Grpc
 				}));
 		}
 
-		protected virtual async ValueTask<GenericResult<HttpMessageHandler>> CreateHttpMessageHandleAsync(string host)
+		protected virtual async ValueTask<GenericResult<HttpMessageHandler>> CreateHttpMessageHandlerAsync(string host)
 		{
 			var certificateResult = await GetCertificateAsync(host);
 
