@@ -65,7 +65,7 @@ namespace TorbeTix.EdgeGateway.Common.Grpc
 			if (grpchannel == null)
 				return await RecreateGrpcChannelAsync();
 
-			return IsChannelRecreated()
+			return IsChannelRecreationRequired()
 				? await RecreateGrpcChannelAsync()
 				: new GenericResult<GrpcChannel>(grpchannel);
 		}
@@ -112,23 +112,23 @@ namespace TorbeTix.EdgeGateway.Common.Grpc
 			ChannelRecreated?.Invoke(this, new ChannelRecreatedEventArgs(_configuration.Host, channel));
 		}
 
-		private bool IsChannelRecreated()
+		private bool IsChannelRecreationRequired()
 		{
-			bool isChannelRecreated = false;
+			bool isChannelRecreationRequired = false;
 
 			// Resets the error run when it triggers a rebuild, so a single long outage causes one
 			// rebuild per five minutes, not one per call. Example: first error at 10:00, checked
 			// at 10:06, gives a rebuild and clears the time.
 			_firstError.TryUpdate(firstErrorTime =>
 			{
-				isChannelRecreated = firstErrorTime != null
+				isChannelRecreationRequired = firstErrorTime != null
 					? (DateTime.Now - firstErrorTime.Value) > _minTimeSpanToReuseHttpMessageHandler
 					: false;
 
-				return isChannelRecreated ? null : firstErrorTime;
+				return isChannelRecreationRequired ? null : firstErrorTime;
 			});
 
-			return isChannelRecreated || _grpcChannel.Value == null;
+			return isChannelRecreationRequired || _grpcChannel.Value == null;
 		}
 
 		public void Dispose()
