@@ -177,12 +177,11 @@ namespace TorbeTix.EdgeGateway.Common.Communication
                 return result.Result;
             }
 
-            const string errorMessage = ServiceInvocationError;
-            _logger.LogError(errorMessage);
+            _logger.LogError(ServiceInvocationError);
 
             return new HttpResponse
             {
-                Content = errorMessage
+                Content = ServiceInvocationError
             };
         }
 
@@ -204,10 +203,9 @@ namespace TorbeTix.EdgeGateway.Common.Communication
 
             if (!result.Succeeded)
             {
-                var errorMessage = ServiceInvocationError;
-                _logger.LogError(errorMessage);
+                _logger.LogError(ServiceInvocationError);
 
-                return new GenericResult(false, errorMessage);
+                return new GenericResult(false, ServiceInvocationError);
             }
 
             return result;

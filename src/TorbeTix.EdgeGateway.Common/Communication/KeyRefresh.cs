@@ -92,17 +92,16 @@ namespace TorbeTix.EdgeGateway.Common.Communication
         private async ValueTask RefreshKeyAsync()
         {
             // A delegate that throws counts as a failed renewal, so the next check is still set up.
-            GenericResult<QueueInfo> refreshKeyDelegate;
+            GenericResult<QueueInfo> response;
             try
             {
-                refreshKeyDelegate = await _refreshKeyDelegate.Value().ConfigureAwait(false);
+                response = await _refreshKeyDelegate.Value().ConfigureAwait(false);
             }
             catch (Exception ex)
             {
-                refreshKeyDelegate = new GenericResult<QueueInfo>(false, ex.Message);
+                response = new GenericResult<QueueInfo>(false, ex.Message);
             }
 
-            GenericResult<QueueInfo> response = refreshKeyDelegate;
             if (!response.Succeeded || response.Result == null)
             {
                 _logger.Log(LogType.Error, "Failed to refresh Runtime master key.\n" + response.Error);

@@ -38,17 +38,14 @@ namespace TorbeTix.EdgeGateway.Common.Grpc
 			if (!createHttpMessageHandlerResult.Succeeded)
 				return new GenericResult<GrpcChannel>(createHttpMessageHandlerResult);
 
-			var maxReceiveMessageSize = configuration.MaxReceiveMessageSizeInBytes;
-			var maxSendMessageSize = configuration.MaxSendMessageSizeInBytes;
-
 			return new GenericResult<GrpcChannel>(
 				GrpcChannel.ForAddress($"https://{configuration.Host}", new GrpcChannelOptions
 				{
 					HttpHandler = createHttpMessageHandlerResult.Result,
 					// The handler is made for this channel alone, so it goes with the channel.
 					DisposeHttpClient = true,
-					MaxReceiveMessageSize = maxReceiveMessageSize,
-					MaxSendMessageSize = maxSendMessageSize
+					MaxReceiveMessageSize = configuration.MaxReceiveMessageSizeInBytes,
+					MaxSendMessageSize = configuration.MaxSendMessageSizeInBytes
 				}));
 		}
 
