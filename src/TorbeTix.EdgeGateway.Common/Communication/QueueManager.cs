@@ -32,12 +32,12 @@ namespace TorbeTix.EdgeGateway.Common.Communication
     public class QueueManager : IQueueManager
     {
         private readonly IConnectionsProvider _connectionManager;
-        private readonly TorbeTix.EdgeGateway.Common.Contracts.IServerProxyFactory _serverProxyFactory;
+        private readonly IServerProxyFactory _serverProxyFactory;
         private readonly IHttpCallProxy _httpCallProxy;
         private readonly IKeyRefresh _keyRefresh;
         private readonly ILogger _logger;
 
-        public QueueManager(IConnectionsProvider connectionManager, Contracts.IServerProxyFactory serverProxyFactory, IHttpCallProxy httpCallProxy, IKeyRefresh keyRefresh, ILogger logger)
+        public QueueManager(IConnectionsProvider connectionManager, IServerProxyFactory serverProxyFactory, IHttpCallProxy httpCallProxy, IKeyRefresh keyRefresh, ILogger logger)
         {
             _keyRefresh = keyRefresh;
             _serverProxyFactory = serverProxyFactory;
@@ -67,7 +67,7 @@ namespace TorbeTix.EdgeGateway.Common.Communication
         private readonly Concurrent<QueueInfo> _queueInfo = new Concurrent<QueueInfo>(null);                // Information required to access the queue
         private readonly Concurrent<Gateway> _gatewayConfiguration = new Concurrent<Gateway>(null); // Gateway configuration
 
-        private readonly Concurrent<TorbeTix.Cloud.ServiceBus.Server.IServer> _serverProxy = new Concurrent<TorbeTix.Cloud.ServiceBus.Server.IServer>(null);
+        private readonly Concurrent<IServer> _serverProxy = new Concurrent<IServer>(null);
 
         private readonly Concurrent<Func<IMessageRequestHandlerBuilder, ValueTask>> _registerRequestHandlersDelegate = new Concurrent<Func<IMessageRequestHandlerBuilder, ValueTask>>(null);          // The delegate to register the request handlers
 
@@ -138,7 +138,7 @@ namespace TorbeTix.EdgeGateway.Common.Communication
 
         #region Server proxies
 
-        private async ValueTask<TorbeTix.Cloud.ServiceBus.Server.IServer> GetServerAsync()
+        private async ValueTask<IServer> GetServerAsync()
         {
             // The key in QueueInfo is Base64 and is decoded into the raw bytes the server
             // configuration needs.
@@ -196,14 +196,14 @@ namespace TorbeTix.EdgeGateway.Common.Communication
         /// This never throws. Every failure is returned as an unsucceeded result, which KeyRefresh
         /// logs.
         /// </summary>
-        private async ValueTask<GenericResult<Cloud.Common.CloudApiDto.QueueInfo>> RefreshMasterKeyAsync()
+        private async ValueTask<GenericResult<QueueInfo>> RefreshMasterKeyAsync()
         {
             try
             {
                 var gateway = _gatewayConfiguration.Value;
                 if (gateway == null)
                 {
-                    return new GenericResult<Cloud.Common.CloudApiDto.QueueInfo>(false, "Gateway data is not initialized");
+                    return new GenericResult<QueueInfo>(false, "Gateway data is not initialized");
                 }
 
                 var refreshMasterKeyUrl = $"api/v1/Gateway/RefreshMasterKey?siteId={gateway.SiteId}";
@@ -268,7 +268,7 @@ namespace TorbeTix.EdgeGateway.Common.Communication
             }
         }
 
-        private async void HandleKeyUpdated(object sender, Cloud.Common.CloudApiDto.QueueInfo e)
+        private async void HandleKeyUpdated(object sender, QueueInfo e)
         {
             // The existing QueueInfo is updated in place so its Name and Namespace are kept. If no
             // info is stored yet, the update is ignored.
@@ -343,7 +343,7 @@ namespace TorbeTix.EdgeGateway.Common.Communication
                 // The key refresh is disposed before the proxy, so a timer cannot renew the key
                 // into a proxy that is being disposed.
                 _keyRefresh.Dispose();
-                TorbeTix.Cloud.ServiceBus.Server.IServer proxy = null;
+                IServer proxy = null;
 
                 // The proxy is swapped for null atomically, so two concurrent disposals cannot
                 // both dispose the same instance.
@@ -361,7 +361,7 @@ namespace TorbeTix.EdgeGateway.Common.Communication
             }
         }
 
-        private async ValueTask DisposeServerProxyAsync(TorbeTix.Cloud.ServiceBus.Server.IServer server)
+        private async ValueTask DisposeServerProxyAsync(IServer server)
         {
             try
             {

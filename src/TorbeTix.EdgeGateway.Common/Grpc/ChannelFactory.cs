@@ -8,7 +8,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using TELTATRA.BusinessCore.Interfaces;
 using TELTATRA.BusinessCore.MessageData;
-using IChannelFactory = TorbeTix.EdgeGateway.Common.Contracts.IChannelFactory;
 
 namespace TorbeTix.EdgeGateway.Common.Grpc
 {

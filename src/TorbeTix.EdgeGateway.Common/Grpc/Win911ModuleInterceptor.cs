@@ -1,5 +1,5 @@
-using global::Grpc.Core;
-using global::Grpc.Core.Interceptors;
+using Grpc.Core;
+using Grpc.Core.Interceptors;
 
 namespace TorbeTix.EdgeGateway.Common.Grpc
 {

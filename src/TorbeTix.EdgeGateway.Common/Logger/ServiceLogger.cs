@@ -178,9 +178,9 @@ namespace TorbeTix.EdgeGateway.Common.Logger
 
                 foreach (var item in redactedItems.Where(item => !string.IsNullOrEmpty(item)))
                 {
-                    if (information.Contains(item, System.StringComparison.OrdinalIgnoreCase))
+                    if (information.Contains(item, StringComparison.OrdinalIgnoreCase))
                     {
-                        information = information.Replace(item, StringResources.Label_DisplayedPassword, System.StringComparison.OrdinalIgnoreCase);
+                        information = information.Replace(item, StringResources.Label_DisplayedPassword, StringComparison.OrdinalIgnoreCase);
                     }
                 }
 
@@ -742,7 +742,7 @@ namespace TorbeTix.EdgeGateway.Common.Logger
         }
 
         ///<inheritdoc />
-        public void Log<TState>(Microsoft.Extensions.Logging.LogLevel logLevel, Microsoft.Extensions.Logging.EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
         {
             try
             {
@@ -767,7 +767,7 @@ namespace TorbeTix.EdgeGateway.Common.Logger
         }
 
         ///<inheritdoc />
-        public bool IsEnabled(Microsoft.Extensions.Logging.LogLevel logLevel)
+        public bool IsEnabled(LogLevel logLevel)
         {
             // Level filtering is left to CanLogType, so every level is reported enabled.
             return true;
@@ -795,25 +795,25 @@ namespace TorbeTix.EdgeGateway.Common.Logger
         /// <param name="logLevel">The log level to convert.</param>
         /// <returns>The corresponding log type.</returns>
         /// <exception cref="ArgumentOutOfRangeException">Thrown for an unknown log level.</exception>
-        private LogType Convert(Microsoft.Extensions.Logging.LogLevel logLevel)
+        private LogType Convert(LogLevel logLevel)
         {
             switch (logLevel)
             {
-                case Microsoft.Extensions.Logging.LogLevel.Trace:
+                case LogLevel.Trace:
                     return LogType.Trace;
-                case Microsoft.Extensions.Logging.LogLevel.Debug:
+                case LogLevel.Debug:
                     return LogType.Trace;
-                case Microsoft.Extensions.Logging.LogLevel.Information:
+                case LogLevel.Information:
                     // Information maps to Trace, not Information, so such messages follow the
                     // Trace filter.
                     return LogType.Trace;
-                case Microsoft.Extensions.Logging.LogLevel.Warning:
+                case LogLevel.Warning:
                     return LogType.Warning;
-                case Microsoft.Extensions.Logging.LogLevel.Error:
+                case LogLevel.Error:
                     return LogType.Error;
-                case Microsoft.Extensions.Logging.LogLevel.Critical:
+                case LogLevel.Critical:
                     return LogType.Error;
-                case Microsoft.Extensions.Logging.LogLevel.None:
+                case LogLevel.None:
                     return LogType.None;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(logLevel), logLevel, null);

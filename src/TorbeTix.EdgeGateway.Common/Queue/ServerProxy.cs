@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using global::Grpc.Core;
+using Grpc.Core;
 using ProtoBuf.Grpc;
 using TorbeTix.Cloud.ServiceBus.Common;
 using TorbeTix.Cloud.ServiceBus.Common.Queue;
