@@ -45,7 +45,7 @@ namespace TorbeTix.EdgeGateway.Common.Communication
             _logger = logger;
             _connectionManager = connectionManager;
 
-            // This subscribes for the life of the instance, and the shown code never unsubscribes.
+            // This subscribes for the life of the instance and never unsubscribes.
             _keyRefresh.KeyUpdated += HandleKeyUpdated;
         }
 

@@ -503,7 +503,7 @@ namespace TorbeTix.EdgeGateway.Common.Logger
         private static T GetSetting<T>(string settingName, T defaultValue) => _appSettings.TryGetValue(settingName, defaultValue);
 
         /// <summary>
-        /// Removes the given log destination from the _logDestinations field if it exists.
+        /// Removes the given log destination from the _logSinks field if it exists.
         /// </summary>
         /// <param name="unsink">The log destination to remove.</param>
         private static void DisableLogSink(LogSinks unsink)
@@ -573,7 +573,7 @@ namespace TorbeTix.EdgeGateway.Common.Logger
 
             InitializeLogFile(out var logFileError, out _logFileName);
 
-            // log any issues that occurred while initializing the ConsoleLogger
+            // log any issues that occurred while initializing the event log and the log file
             if (eventLogError != null)
             {
                 // Setup errors are logged after both sinks are settled, so they reach whatever
