@@ -2,7 +2,6 @@ using Microsoft.Extensions.Configuration;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using TELTATRA.BusinessCore.Helpers;
 
 namespace TorbeTix.Failover.WPF.Helpers;
 
@@ -22,8 +21,6 @@ public class HandleSettings
           .AddJsonFile(fileName[0], false, true);
 
         configuration = builder.Build();
-
-        var AppSetting_ = new AppSettings(configuration, null);
     }
     public bool GetConfigurationSettings()
     {

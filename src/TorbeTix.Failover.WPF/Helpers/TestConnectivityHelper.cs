@@ -70,8 +70,7 @@ namespace TorbeTix.Failover.WPF.Helpers
             // The endpoint is disposed once this single query finishes.
             using var navigationEndpoint = GetNavigationEndpoint(navigationMachineName, port);
             var endPointInvoker = new EndpointInvoker<INavigationMapService>(new NoActionPortMismatch(), _logger);
-            var response = await endPointInvoker.TryInvokeAsync(s => s.GetAllModulesInformation(), navigationEndpoint);
-            return response;
+            return await endPointInvoker.TryInvokeAsync(s => s.GetAllModulesInformation(), navigationEndpoint);
         }
 
         private Endpoint GetNavigationEndpoint(string navigationMachineName, int port)
@@ -84,8 +83,7 @@ namespace TorbeTix.Failover.WPF.Helpers
             };
             // No navigation invoker is passed because this endpoint is the navigation service
             // being queried.
-            var endpoint = new Endpoint(appServerModuleInformation, _lockFactory, _appSettings, _certificateManager, _logger, null);
-            return endpoint;
+            return new Endpoint(appServerModuleInformation, _lockFactory, _appSettings, _certificateManager, _logger, null);
         }
     }
 }

@@ -38,7 +38,7 @@ public class ViewModelDialog
         // The dialog is sized from the primary screen at a 16:9 ratio, not from the owner window.
         var screenSizeProvider = new ScreenSizeProvider();
         var size = screenSizeProvider.GetPreferredSize();
-        var dialog = new RadWindow
+        return new RadWindow
         {
             CanClose = true,
             WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen,
@@ -53,8 +53,6 @@ public class ViewModelDialog
             Width = size.Width,
             IsTopmost = true
         };
-
-        return dialog;
     }
 
     /// <summary>

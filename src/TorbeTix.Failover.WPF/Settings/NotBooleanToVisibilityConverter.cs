@@ -9,9 +9,8 @@ namespace TorbeTix.Failover.WPF.Settings
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // Null and non-bool values give Visible, so only true hides the element.
-            if (value is bool)
+            if (value is bool b)
             {
-                bool b = (bool)value;
                 return(b ? Visibility.Collapsed : Visibility.Visible);
             }
             return(Visibility.Visible);
