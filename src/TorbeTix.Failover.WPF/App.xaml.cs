@@ -29,9 +29,9 @@ public partial class App : Application
             // Failover:StatusEnabled tells whether the failover status is shown; it is on while
             // this program runs.
             _handleSettings = new HandleSettings();
-            if (!_handleSettings.GetConfigurationSettings())
+            if (!_handleSettings.IsStatusEnabled())
             {
-                _handleSettings.SetConfigurationSettings("true");
+                _handleSettings.SetStatusEnabled("true");
             }
 
             string[] fileName = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.exe.json", SearchOption.TopDirectoryOnly);
@@ -63,7 +63,7 @@ public partial class App : Application
     protected override void OnExit(ExitEventArgs e)
     {
         _grpcClient?.Dispose();
-        _handleSettings?.SetConfigurationSettings("false");
+        _handleSettings?.SetStatusEnabled("false");
         base.OnExit(e);
     }
 }

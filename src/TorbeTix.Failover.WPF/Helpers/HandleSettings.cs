@@ -22,12 +22,12 @@ public class HandleSettings
 
         configuration = builder.Build();
     }
-    public bool GetConfigurationSettings()
+    public bool IsStatusEnabled()
     {
-        string isApply = configuration.GetSection("Failover")["StatusEnabled"];
+        string statusEnabled = configuration.GetSection("Failover")["StatusEnabled"];
         // Only the exact lowercase string "true" enables the flag. A missing section or key reads
         // as false.
-        if (isApply is "true")
+        if (statusEnabled is "true")
         {
             return true;
         }
@@ -40,7 +40,7 @@ public class HandleSettings
     /// <summary>
     /// Writes the value both to the in-memory configuration and to the file.
     /// </summary>
-    public void SetConfigurationSettings(string value)
+    public void SetStatusEnabled(string value)
     {
         string[] fileName = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.exe.json", SearchOption.TopDirectoryOnly);
         configuration.GetSection("Failover")["StatusEnabled"] = value;
