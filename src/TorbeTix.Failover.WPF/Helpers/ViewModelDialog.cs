@@ -77,12 +77,12 @@ public class ViewModelDialog
 
     private FrameworkElement? GetView<T>()
     {
-        var ttt = typeof(T);
-        var assemblyName = ttt.Assembly.FullName;
+        var viewModelType = typeof(T);
+        var assemblyName = viewModelType.Assembly.FullName;
         // Swaps the ViewModels namespace segment for Views, then trims any trailing run of the
         // letters M, o, d, e, l. For example, "X.ViewModels.MainViewModel" becomes
         // "X.Views.MainView".
-        var viewName = ttt.FullName?.Replace(".ViewModels.", ".Views.")
+        var viewName = viewModelType.FullName?.Replace(".ViewModels.", ".Views.")
           .TrimEnd("Model".ToCharArray());
         // The name is assembly-qualified so Type.GetType searches the view-model's assembly. A
         // null result means there is no matching view.
