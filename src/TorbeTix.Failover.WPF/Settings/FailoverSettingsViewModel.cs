@@ -55,7 +55,7 @@ namespace TorbeTix.Failover.WPF.Settings
         /// Stores the configuration through the runtime; throws when it was never loaded or the
         /// runtime refuses it.
         /// </summary>
-        public void SaveCommand()
+        public void SaveConfiguration()
         {
             // Saving what was never loaded would replace the runtime's hosts with empty ones.
             if (!_isLoaded)

@@ -35,8 +35,8 @@ namespace TorbeTix.Failover.WPF.Settings
             try
             {
                 this._viewModel.IsBusy = true;
-                _viewModel.SaveCommand();
-                // Closes with true only if SaveCommand did not throw. On failure the form stays
+                _viewModel.SaveConfiguration();
+                // Closes with true only if SaveConfiguration did not throw. On failure the form stays
                 // open and shows the message.
                 CloseWindow(true);
             }
