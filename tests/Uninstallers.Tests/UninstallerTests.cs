@@ -12,22 +12,22 @@ public sealed class UninstallerTests : IDisposable
     private const string ProductName = "WIN-911 Failover Utility";
     private readonly string _root = Directory.CreateTempSubdirectory("uninstaller-").FullName;
 
-    public static TheoryData<string, string, string, string> Programs => new()
+    public static TheoryData<string, string, string> Programs => new()
     {
-        { "src/Failover_62490_2024R2SP1", "Failover_62490_2024R2SP1", "{7DAFBEC1-219F-43B7-998A-41E137EA9124}", "6.24.9.0" },
-        { "src/Failover_623221_2024", "Failover_623221_2024", "{C1D39641-FF10-49BB-8DE3-60221D424EE0}", "6.23.22.1" },
-        { "src/FO62430", "FO62430", "{65CDF615-C8F6-4EE8-B7B3-8C9BCE57C5DE}", "6.24.3.0" },
-        { "src/FO62591", "FO62591", "{670A9AB3-4810-4686-A13E-D4F2E0C9375F}", "6.25.9.1" },
+        { "Failover_62490_2024R2SP1", "{7DAFBEC1-219F-43B7-998A-41E137EA9124}", "6.24.9.0" },
+        { "Failover_623221_2024", "{C1D39641-FF10-49BB-8DE3-60221D424EE0}", "6.23.22.1" },
+        { "FO62430", "{65CDF615-C8F6-4EE8-B7B3-8C9BCE57C5DE}", "6.24.3.0" },
+        { "FO62591", "{670A9AB3-4810-4686-A13E-D4F2E0C9375F}", "6.25.9.1" },
     };
 
     [Theory]
     [MemberData(nameof(Programs))]
-    public void Installed_KillsTheClientAndRemovesTheProduct(string folder, string exe, string productCode, string version)
+    public void Installed_KillsTheClientAndRemovesTheProduct(string exe, string productCode, string version)
     {
         var entry = Register(productCode, ProductName, version);
         using var client = StartClient();
 
-        var elapsed = Run(folder, exe);
+        var elapsed = Run(exe);
 
         Assert.True(client.WaitForExit(5000), "the running client was not killed");
         Assert.False(Directory.Exists(entry), "the uninstall entry is still there");
@@ -36,12 +36,12 @@ public sealed class UninstallerTests : IDisposable
 
     [Theory]
     [MemberData(nameof(Programs))]
-    public void OtherVersionRegistered_TouchesNothing(string folder, string exe, string productCode, string version)
+    public void OtherVersionRegistered_TouchesNothing(string exe, string productCode, string version)
     {
         var entry = Register(productCode, ProductName, version + "9");
         using var client = StartClient();
 
-        var elapsed = Run(folder, exe);
+        var elapsed = Run(exe);
 
         Assert.False(client.HasExited, "the client was killed");
         Assert.True(Directory.Exists(entry), "the uninstall entry was removed");
@@ -54,7 +54,7 @@ public sealed class UninstallerTests : IDisposable
     {
         var entry = Register("{C1D39641-FF10-49BB-8DE3-60221D424EE0}", "Another product", "6.23.22.1");
 
-        var elapsed = Run("src/Failover_623221_2024", "Failover_623221_2024");
+        var elapsed = Run("Failover_623221_2024");
 
         Assert.True(Directory.Exists(entry));
         Assert.InRange(elapsed.TotalSeconds, 25, 40);
@@ -80,9 +80,9 @@ public sealed class UninstallerTests : IDisposable
         return Process.Start(path, "120");
     }
 
-    private TimeSpan Run(string folder, string exe)
+    private TimeSpan Run(string exe)
     {
-        var info = new ProcessStartInfo("mono", Path.Combine(RepoRoot(), folder, "bin", Configuration, "net48", exe + ".exe"));
+        var info = new ProcessStartInfo("mono", Path.Combine(RepoRoot(), "src", exe, "bin", Configuration, "net48", exe + ".exe"));
         info.Environment["MONO_REGISTRY_PATH"] = Path.Combine(_root, "registry");
         var watch = Stopwatch.StartNew();
         using var process = Process.Start(info)!;
